@@ -1,0 +1,6 @@
+using System.Text.Json;
+
+namespace Fendania.Core.Speech
+{
+    public sealed record SonioxTranscriptUpdate(string FinalText, string PartialText);
+}

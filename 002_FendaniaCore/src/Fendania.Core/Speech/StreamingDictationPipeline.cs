@@ -1,0 +1,7 @@
+namespace Fendania.Core.Speech;
+
+public sealed record CleanupGateResult(
+    string Text,
+    bool UsedFallback,
+    string Engine,
+    bool TimedOut);
