@@ -105,7 +105,7 @@ namespace Fendania.Core.Auth
                     "v1/account/delete",
                     HttpMethod.Post,
                     jsonBody: body,
-                    bearerToken: token,
+                    sessionToken: token,
                     timeout: TimeSpan.FromSeconds(60),
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 

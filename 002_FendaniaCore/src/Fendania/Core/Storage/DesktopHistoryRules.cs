@@ -2,6 +2,7 @@ using System.Globalization;
 using Fendania.Core.Billing;
 using Fendania.Core.Text;
 using Fendania.Core.Localization;
+using Fendania.Core.Session;
 
 namespace Fendania.Core.Storage;
 

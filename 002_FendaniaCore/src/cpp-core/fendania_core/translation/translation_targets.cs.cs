@@ -38,7 +38,7 @@ public static class TranslationTargets
 
     public static string DisplayName(string code, bool chineseUi)
     {
-        return DisplayName(code, chineseUi ? UiLanguage.Chinese : UiLanguage.English);
+        return DisplayName(code, chineseUi ? UiLanguage.ZhHans : UiLanguage.En);
     }
 
     public static string DisplayName(string code, UiLanguage language)

@@ -153,7 +153,7 @@ public sealed class PersonalizationSyncClient
         _apiClient.Credentials.SetAccountScopedSecret("cloud-sync." + account, "0");
         applySyncHistory?.Invoke(false);
         using var result = await _apiClient
-            .SendPersonalJsonAsync("v1/sync/data", HttpMethod.Delete, token: token!, cancellationToken: cancellationToken)
+            .SendPersonalJsonAsync("v1/sync/data", HttpMethod.Delete, sessionToken: token!, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         SaveEpoch(result.RootElement, account, false, applySyncHistory);
         _apiClient.Credentials.SetAccountScopedSecret("cloud-sync." + account, "0");

@@ -50,7 +50,7 @@ public static class QuotaDisplay
         var c = I18n.Culture(lang);
         var includeYear = local.Year != nowLocal.Year || Math.Abs((local.Date - nowLocal.Date).TotalDays) > 300;
         string fmt;
-        if (lang is UiLanguage.ZhCN or UiLanguage.ZhTW)
+        if (lang is UiLanguage.ZhHans or UiLanguage.ZhHant)
             fmt = includeYear ? "yyyy年M月d日 ddd" : "M月d日 ddd";
         else
             fmt = includeYear ? "ddd, MMM d, yyyy" : "ddd, MMM d";

@@ -1,0 +1,19 @@
+namespace Fendania.Core.Auth;
+
+public enum AuthErrorKind
+{
+    Unavailable,
+    Offline,
+    TooSoon,
+    WrongCode,
+    Expired,
+    BadEmail,
+    DeviceLimitExceeded
+}
+
+public enum DeleteAccountStatus
+{
+    Deleted,
+    SubscriptionActive,
+    SignInRequired
+}

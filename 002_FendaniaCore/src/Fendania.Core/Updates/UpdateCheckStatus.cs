@@ -1,0 +1,9 @@
+namespace Fendania.Core.Updates;
+
+public enum UpdateCheckStatus
+{
+    UpToDate,
+    UpdateAvailable,
+    SignInRequired,
+    Failed
+}
