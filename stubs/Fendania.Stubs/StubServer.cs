@@ -11,6 +11,7 @@ public sealed partial class StubServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
     private readonly object _gate = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _sessions = new(StringComparer.Ordinal);
 
     private StubServer(WebApplication app)
     {
@@ -76,6 +77,10 @@ public sealed partial class StubServer : IAsyncDisposable
             return new JsonObject();
         }
     }
+
+    /// <summary>The account a bearer token was issued for, or null (see StubServer.Auth.cs).</summary>
+    internal string? AccountOf(HttpRequest request) =>
+        BearerToken(request) is { } token && _sessions.TryGetValue(token, out var account) ? account : null;
 
     internal static string? BearerToken(HttpRequest request)
     {
