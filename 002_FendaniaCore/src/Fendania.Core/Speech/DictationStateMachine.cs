@@ -45,6 +45,7 @@ public sealed class DictationStateMachine
     private EventHandler<PcmAudioFrame>? _frameHandler;
     private List<byte[]>? _utterancePcm;
     private int _utterancePcmBytes;
+    private SonioxAccess? _lastAccess;
 
     /// <summary>Caps the audio retained per utterance for history (~19 MB).</summary>
     public const int MaxRecordedPcmBytes = 19_200_000;
@@ -56,8 +57,8 @@ public sealed class DictationStateMachine
         GlobalHotkeyManager hotkeys,
         IDictationOverlayHost overlay,
         DiagnosticLogger logger,
-        Func<CancellationToken, Task<SonioxAccess>> accessProvider,
-        Func<string, bool, string, CancellationToken, Task<(string Refined, string Engine)>> postProcessAsync,
+        Func<CancellationToken, Task<SonioxAccess>> fetchSoniox,
+        Func<string, bool, string, CancellationToken, Task<(string Refined, string Engine)>> postProcess,
         Func<ISpeechWebSocket>? socketFactory = null,
         RelayPreconnect? relayPreconnect = null,
         VoiceRelayRoute? relayRoute = null)
@@ -68,8 +69,8 @@ public sealed class DictationStateMachine
         _hotkeys = hotkeys ?? throw new ArgumentNullException(nameof(hotkeys));
         _overlay = overlay ?? throw new ArgumentNullException(nameof(overlay));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        _accessProvider = accessProvider ?? throw new ArgumentNullException(nameof(accessProvider));
-        _postProcessAsync = postProcessAsync ?? throw new ArgumentNullException(nameof(postProcessAsync));
+        _accessProvider = fetchSoniox ?? throw new ArgumentNullException(nameof(fetchSoniox));
+        _postProcessAsync = postProcess ?? throw new ArgumentNullException(nameof(postProcess));
         _socketFactory = socketFactory;
         _relayPreconnect = relayPreconnect;
         _relayRoute = relayRoute ?? new VoiceRelayRoute();
@@ -166,6 +167,7 @@ public sealed class DictationStateMachine
         try
         {
             var access = await _accessProvider(cts.Token).ConfigureAwait(false);
+            _lastAccess = access;
             if (_utteranceEpoch != epoch || cts.IsCancellationRequested)
             {
                 await session.ShutdownAsync("superseded").ConfigureAwait(false);
@@ -279,12 +281,12 @@ public sealed class DictationStateMachine
                     {
                         outcome = new DictationOutcome(
                             Cancelled: false,
-                            TranslatedPaste: translateMode && !fallback && !string.IsNullOrWhiteSpace(deliverText),
-                            CleanedText: deliverText,
+                            Translated: translateMode && !fallback && !string.IsNullOrWhiteSpace(deliverText),
+                            FinalText: deliverText,
                             RawText: rawText,
-                            CleanupEngine: engine,
-                            MacCleanupFallback: fallback,
-                            AudioPcm: pcmSnap);
+                            Engine: engine,
+                            UsedFallback: fallback,
+                            Pcm: pcmSnap);
                         UtteranceCompleted?.Invoke(this, outcome);
                     }
                 }
@@ -305,6 +307,7 @@ public sealed class DictationStateMachine
             ReleaseUtterancePcm(epoch);
             if (session is not null)
                 await session.DisposeAsync().ConfigureAwait(false);
+            PrewarmRelay();
         }
 
         if (failure is not null)
@@ -357,6 +360,7 @@ public sealed class DictationStateMachine
             await session.ShutdownAsync("cancelled").ConfigureAwait(false);
             await session.DisposeAsync().ConfigureAwait(false);
         }
+        PrewarmRelay();
 
         byte[]? audioPcm = null;
         if (keepForHistory && pcmChunks != null && pcmChunks.Count > 0 && pcmBytes > 0)
@@ -372,12 +376,12 @@ public sealed class DictationStateMachine
 
         var outcome = new DictationOutcome(
             Cancelled: true,
-            TranslatedPaste: false,
-            CleanedText: string.Empty,
+            Translated: false,
+            FinalText: string.Empty,
             RawText: keepForHistory ? rawText : string.Empty,
-            CleanupEngine: "cancelled",
-            MacCleanupFallback: false,
-            AudioPcm: audioPcm);
+            Engine: "cancelled",
+            UsedFallback: false,
+            Pcm: audioPcm);
         UtteranceCompleted?.Invoke(this, outcome);
         return outcome;
     }
@@ -455,6 +459,14 @@ public sealed class DictationStateMachine
         _hotkeys.DisarmEscapeCancel();
         _overlay.Hide();
         return true;
+    }
+
+    /// <summary>Parks a relay connection with the last access's ticket, so the next utterance attaches to it warm.</summary>
+    private void PrewarmRelay()
+    {
+        if (_relayPreconnect is not null && _lastAccess is { RelayUrl: { } url, RelayTicket: { } ticket }
+            && _relayRoute.UsesRelay(url, ticket, allowRelayFallback: true))
+            _ = _relayPreconnect.PrepareAsync(url, ticket);
     }
 
     private void DetachFrameHandler()
