@@ -36,10 +36,10 @@ public static class UtteranceHistory
                 return null;
             }
             return new HistoryEntry(
-                Id: id, DateMs: dateMs, RawText: outcome.RawText,
-                CleanedText: string.Empty, AudioMs: audioMs,
-                AudioAvailable: false, Translated: null,
-                OriginalText: null, Shared: null, Bookmarked: null,
+                Id: id, DateMs: dateMs, Raw: outcome.RawText,
+                Clean: string.Empty, AudioMs: audioMs,
+                Translated: null,
+                Original: null, Shared: null,
                 Cancelled: true);
         }
         if (string.IsNullOrWhiteSpace(outcome.FinalText))
@@ -48,20 +48,18 @@ public static class UtteranceHistory
         }
         bool translated = TranslationHistoryRule.IsTranslated(
             outcome.Translated,
-            rawOnlyGateIsRaw: outcome.Engine == "raw",
-            fellBack: outcome.UsedFallback,
-            translatedAtPaste: !outcome.UsedFallback && outcome.Translated);
+            skippedRaw: outcome.Engine == "raw",
+            interrupted: outcome.UsedFallback,
+            succeeded: !outcome.UsedFallback && outcome.Translated);
         return new HistoryEntry(
             Id: id,
             DateMs: dateMs,
-            RawText: outcome.RawText,
-            CleanedText: outcome.FinalText,
+            Raw: outcome.RawText,
+            Clean: outcome.FinalText,
             AudioMs: audioMs,
-            AudioAvailable: false,
             Translated: translated,
-            OriginalText: translated ? outcome.RawText : null,
-            Shared: shared,
-            Bookmarked: null);
+            Original: translated ? outcome.RawText : null,
+            Shared: shared);
     }
 
     /// <summary>
@@ -77,7 +75,7 @@ public static class UtteranceHistory
         int retentionDays,
         bool shared,
         long? nowMs = null,
-        Action<string>? log = null)
+        Action<string>? logSink = null)
     {
         ArgumentNullException.ThrowIfNull(history);
         var entry = BuildEntry(
@@ -94,7 +92,7 @@ public static class UtteranceHistory
         if (saved is not null && outcome.Pcm is { Length: > 0 } pcm
             && !history.SaveAudio(saved.Id, pcm))
         {
-            log?.Invoke("history audio not saved");
+            logSink?.Invoke("history audio not saved");
         }
         return saved;
     }
