@@ -93,7 +93,7 @@ public sealed class WindowsAppUpdater
         }
         catch (FendaniaApiException error) when (error.StatusCode == 401)
         {
-            return new AppUpdateCheckResult(UpdateCheckStatus.SignInRequired, errorCode: "unauthorized");
+            return new AppUpdateCheckResult(UpdateCheckStatus.SignInRequired, ErrorCode: "unauthorized");
         }
         catch (FendaniaApiException error)
         {
@@ -109,7 +109,7 @@ public sealed class WindowsAppUpdater
                     ["error"] = code
                 });
 
-            return new AppUpdateCheckResult(UpdateCheckStatus.Failed, errorCode: code);
+            return new AppUpdateCheckResult(UpdateCheckStatus.Failed, ErrorCode: code);
         }
         catch (OperationCanceledException)
         {
@@ -126,7 +126,7 @@ public sealed class WindowsAppUpdater
                     ["error"] = "request_failed"
                 });
 
-            return new AppUpdateCheckResult(UpdateCheckStatus.Failed, errorCode: "request_failed");
+            return new AppUpdateCheckResult(UpdateCheckStatus.Failed, ErrorCode: "request_failed");
         }
     }
 
@@ -150,7 +150,7 @@ public sealed class WindowsAppUpdater
         {
             return new AppUpdateCheckResult(
                 UpdateCheckStatus.Failed,
-                errorCode: "invalid_release");
+                ErrorCode: "invalid_release");
         }
 
         if (!root.TryGetProperty("available", out var availableNode)
@@ -158,7 +158,7 @@ public sealed class WindowsAppUpdater
         {
             return new AppUpdateCheckResult(
                 UpdateCheckStatus.Failed,
-                errorCode: "invalid_release");
+                ErrorCode: "invalid_release");
         }
 
         if (availableNode.ValueKind == JsonValueKind.False)
@@ -171,7 +171,7 @@ public sealed class WindowsAppUpdater
         {
             return new AppUpdateCheckResult(
                 UpdateCheckStatus.Failed,
-                errorCode: "invalid_release");
+                ErrorCode: "invalid_release");
         }
 
         var versionName = versionNameNode.GetString()?.Trim();
@@ -179,7 +179,7 @@ public sealed class WindowsAppUpdater
         {
             return new AppUpdateCheckResult(
                 UpdateCheckStatus.Failed,
-                errorCode: "invalid_release");
+                ErrorCode: "invalid_release");
         }
 
         string? releaseBuildRaw = null;
@@ -198,7 +198,7 @@ public sealed class WindowsAppUpdater
         {
             return new AppUpdateCheckResult(
                 UpdateCheckStatus.Failed,
-                errorCode: "invalid_release");
+                ErrorCode: "invalid_release");
         }
 
         if (!long.TryParse(
@@ -210,21 +210,21 @@ public sealed class WindowsAppUpdater
         {
             return new AppUpdateCheckResult(
                 UpdateCheckStatus.Failed,
-                errorCode: "invalid_release");
+                ErrorCode: "invalid_release");
         }
 
         if (!root.TryGetProperty("url", out var urlNode) || urlNode.ValueKind != JsonValueKind.String)
         {
             return new AppUpdateCheckResult(
                 UpdateCheckStatus.Failed,
-                errorCode: "invalid_release");
+                ErrorCode: "invalid_release");
         }
 
         if (!IsAllowedDownloadUrl(urlNode.GetString(), out var downloadUri))
         {
             return new AppUpdateCheckResult(
                 UpdateCheckStatus.Failed,
-                errorCode: "invalid_release");
+                ErrorCode: "invalid_release");
         }
 
         string? minBuildRaw = null;
@@ -252,7 +252,7 @@ public sealed class WindowsAppUpdater
             {
                 return new AppUpdateCheckResult(
                     UpdateCheckStatus.Failed,
-                    errorCode: "invalid_release");
+                    ErrorCode: "invalid_release");
             }
 
             if (minBuildRaw?.Length == 0)
@@ -266,7 +266,7 @@ public sealed class WindowsAppUpdater
         {
             if (sha256Node.ValueKind != JsonValueKind.String)
             {
-                return new AppUpdateCheckResult(UpdateCheckStatus.Failed, errorCode: "invalid_release");
+                return new AppUpdateCheckResult(UpdateCheckStatus.Failed, ErrorCode: "invalid_release");
             }
 
             var rawSha256 = sha256Node.GetString()?.Trim();
@@ -274,7 +274,7 @@ public sealed class WindowsAppUpdater
             {
                 if (!IsHexSha256(rawSha256))
                 {
-                    return new AppUpdateCheckResult(UpdateCheckStatus.Failed, errorCode: "invalid_release");
+                    return new AppUpdateCheckResult(UpdateCheckStatus.Failed, ErrorCode: "invalid_release");
                 }
 
                 expectedSha256 = rawSha256.ToLowerInvariant();
@@ -299,10 +299,10 @@ public sealed class WindowsAppUpdater
             versionName,
             releaseBuildRaw,
             downloadUri,
-            sha256: expectedSha256,
-            notes: notes,
-            forceUpdate: belowMinimumBuild,
-            minimumBuildRaw: minBuildRaw);
+            Sha256: expectedSha256,
+            Notes: notes,
+            IsMandatory: belowMinimumBuild,
+            MinBuild: minBuildRaw);
     }
 
     private static IReadOnlyList<string> ParseNotes(JsonElement root)
