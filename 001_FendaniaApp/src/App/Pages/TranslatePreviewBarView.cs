@@ -1,4 +1,5 @@
 using System;
+using Fendania.App.Shell;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;

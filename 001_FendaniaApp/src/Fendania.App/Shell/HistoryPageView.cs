@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Fendania.Core.Localization;
+using Fendania.Core.Session;
 using Fendania.Core.Storage;
 using Fendania.Core.Text;
 using Windows.Media.Core;
@@ -235,7 +236,7 @@ public sealed class HistoryPageView : Grid
                     ? "历史无法打开，原加密数据已完整保留。"
                     : "History could not be opened. Original encrypted data was preserved.",
                 palette,
-                muted: true));
+                true));
             return;
         }
 
@@ -327,7 +328,7 @@ public sealed class HistoryPageView : Grid
                 "recognition" => zh ? "识别失败" : "Recognition failed",
                 "cleanup" => zh ? "整理失败" : "Processing failed",
                 _ => zh ? "无声" : "No speech detected",
-            }, palette, muted: true));
+            }, palette, true));
         }
         // Cancelled rows use the secondary color.
         TextBlock main = ShellUi.Body(DesktopHistoryRules.ShownText(entry), true);
@@ -459,7 +460,7 @@ public sealed class HistoryPageView : Grid
                     button = ShellUi.IconButton("\uE896", zh ? "下载录音" : "Download recording", "history-download");
                     button.Click += async (_, _) => await DownloadAsync(entry);
                     break;
-                case DesktopHistoryAction.Copy:
+                case DesktopHistoryAction.CopyRaw:
                     button = ShellUi.IconButton("\uE8C8", translated ? (zh ? "复制原文" : "Copy source") : (zh ? "复制原话" : "Copy original"), "history-copy-raw");
                     button.Click += (_, _) => ShowCopyResult(ShellUi.CopyToClipboard(entry.Raw));
                     break;
@@ -514,7 +515,7 @@ public sealed class HistoryPageView : Grid
         }
 
         IReadOnlyList<DesktopHistoryAction> actions = DesktopHistoryRules.VisibleActions(entry, hasAudio: false);
-        if (actions.Contains(DesktopHistoryAction.Copy))
+        if (actions.Contains(DesktopHistoryAction.CopyRaw))
         {
             MenuFlyoutItem rawCopy = new()
             {

@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
-using static ShellUi;
+using static Fendania.App.Shell.ShellUi;
 
 namespace Fendania.App.Pages;
 

@@ -1,0 +1,11 @@
+namespace Fendania.App.Onboarding;
+
+public enum OnboardingStep
+{
+    Splash,
+    EmailSignIn,
+    OtpVerify,
+    DeviceLimitEviction,
+    MicrophonePermission,
+    FirstTrySpeak,
+}
