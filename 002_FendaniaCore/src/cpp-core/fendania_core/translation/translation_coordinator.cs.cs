@@ -119,10 +119,10 @@ public sealed class VoiceTranslationCoordinator
             var usedFallback = false;
 
             var isTranslated = TranslationHistoryRule.IsTranslated(
-                translationSucceeded: true,
-                usedFallbackRawText: false,
-                cancelled: false,
-                translateResponseNonEmpty: !string.IsNullOrWhiteSpace(translateResponse.Text));
+                requested: true,
+                skippedRaw: false,
+                interrupted: false,
+                succeeded: !string.IsNullOrWhiteSpace(translateResponse.Text));
 
             TextInjectionOutcome injection = null;
             if (inWindowPreviewCallback is not null)
@@ -170,10 +170,10 @@ public sealed class VoiceTranslationCoordinator
             }
 
             var isTranslated = TranslationHistoryRule.IsTranslated(
-                translationSucceeded: true,
-                usedFallbackRawText: false,
-                cancelled: false,
-                translateResponseNonEmpty: false);
+                requested: true,
+                skippedRaw: false,
+                interrupted: false,
+                succeeded: false);
             RecordHistory(trimmedRaw, trimmedRaw, audioMs, isTranslated, trimmedRaw, failure: "translate");
 
             StatusChanged?.Invoke(this, "fallback_raw");
@@ -198,11 +198,11 @@ public sealed class VoiceTranslationCoordinator
         var settings = _settings.Current;
         var entry = new HistoryEntry(
             Id: Guid.NewGuid().ToString("D").ToLowerInvariant(),
-            CreatedAt: _clock().ToUnixTimeMilliseconds(),
+            DateMs: _clock().ToUnixTimeMilliseconds(),
             Raw: raw,
             Clean: clean,
             AudioMs: Math.Max(0, audioMs),
-            Paste: false,
+            Flagged: false,
             Translated: translated ? true : null,
             Original: original,
             null,
