@@ -64,7 +64,7 @@ public sealed partial class StubServer
         {
             if (AccountOf(request) is not { } account)
             {
-                return Error(401, "sign_in_required");
+                return Error(401, "unauthorized");
             }
             lock (_billingGate)
             {
@@ -100,7 +100,7 @@ public sealed partial class StubServer
         {
             if (AccountOf(request) is not { } account)
             {
-                return Error(401, "sign_in_required");
+                return Error(401, "unauthorized");
             }
             var body = await ReadJsonAsync(request).ConfigureAwait(false);
             var words = body["words"]?.GetValue<int>() ?? 0;
@@ -116,7 +116,7 @@ public sealed partial class StubServer
         {
             if (AccountOf(request) is not { } account)
             {
-                return Error(401, "sign_in_required");
+                return Error(401, "unauthorized");
             }
             string page;
             lock (_billingGate)
@@ -127,11 +127,11 @@ public sealed partial class StubServer
         });
 
         app.MapPost("/v1/billing/portal", (HttpRequest request) => AccountOf(request) is null
-            ? Error(401, "sign_in_required")
+            ? Error(401, "unauthorized")
             : Results.Json(new { url = "https://billing.fendania.app/portal?session=" + RandomNumberGenerator.GetHexString(32, lowercase: true) }));
 
         app.MapPost("/v1/redeem/ticket", (HttpRequest request) => AccountOf(request) is null
-            ? Error(401, "sign_in_required")
+            ? Error(401, "unauthorized")
             : Results.Json(new { url = new Uri(BaseUri, "/redeem?t=" + RandomNumberGenerator.GetHexString(36, lowercase: true)).AbsoluteUri }));
     }
 

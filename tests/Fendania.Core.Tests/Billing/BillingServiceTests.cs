@@ -20,7 +20,7 @@ public class BillingServiceTests
     public async Task RefreshShowsTheFreePlanAndFlushesCountedUsage()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.SignInAsync();
+        await device.BillingSignInAsync();
         var billing = Billing(device);
 
         await billing.RefreshAsync(force: true);
@@ -43,7 +43,7 @@ public class BillingServiceTests
     public async Task FailedFlushKeepsTheCountsForTheNextRefresh()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.SignInAsync();
+        await device.BillingSignInAsync();
         var billing = Billing(device);
         var token = device.Credentials.SessionToken;
 
@@ -63,7 +63,7 @@ public class BillingServiceTests
     public async Task UsedUpWordsBlockNewSentencesAndTellTheResetDay()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.SignInAsync();
+        await device.BillingSignInAsync();
         var billing = Billing(device);
         Assert.True(billing.CanBeginSentence());
 
@@ -81,7 +81,7 @@ public class BillingServiceTests
     public async Task PlanCacheSurvivesANewServiceOnlyForTheSameOwner()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.SignInAsync();
+        await device.BillingSignInAsync();
         var billing = Billing(device);
         billing.AddRawWords("cached words");
         await billing.RefreshAsync(force: true);
@@ -100,7 +100,7 @@ public class BillingServiceTests
         OpenedUrls.Catch();
         var server = await StandIn.ServerAsync();
         using var device = await TestDevice.CreateAsync();
-        var email = await device.SignInAsync();
+        var email = await device.BillingSignInAsync();
         var delays = 0;
         var billing = new BillingService(device.Api, device.Credentials, device.Logger, delay: (_, _) =>
         {
@@ -128,7 +128,7 @@ public class BillingServiceTests
     {
         var server = await StandIn.ServerAsync();
         using var device = await TestDevice.CreateAsync();
-        var email = await device.SignInAsync();
+        var email = await device.BillingSignInAsync();
         server.SetCheckoutPage(email, "http://checkout.example/pay");
         var billing = Billing(device);
         var failures = new List<BillingActionFailedEventArgs>();
@@ -145,11 +145,11 @@ public class BillingServiceTests
         OpenedUrls.Catch();
         var server = await StandIn.ServerAsync();
         using var paddle = await TestDevice.CreateAsync();
-        server.SetPlanPro(await paddle.SignInAsync());
+        server.SetPlanPro(await paddle.BillingSignInAsync());
         var paddleBilling = Billing(paddle);
         await paddleBilling.RefreshAsync(force: true);
         using var apple = await TestDevice.CreateAsync();
-        server.SetPlanPro(await apple.SignInAsync(), "apple");
+        server.SetPlanPro(await apple.BillingSignInAsync(), "apple");
         var appleBilling = Billing(apple);
         await appleBilling.RefreshAsync(force: true);
 
@@ -167,7 +167,7 @@ public class BillingServiceTests
     {
         OpenedUrls.Catch();
         using var device = await TestDevice.CreateAsync();
-        await device.SignInAsync();
+        await device.BillingSignInAsync();
         var ticket = await Billing(device).OpenRedeemAsync();
         Assert.Matches("^t=[0-9a-f]{36}$", ticket!.Query.TrimStart('?'));
         Assert.Equal(new Uri(device.Api.BaseUri, "/redeem").AbsoluteUri, ticket.GetLeftPart(UriPartial.Path));
