@@ -48,6 +48,10 @@ public sealed partial class StubServer
         {
             return Error(401, "unauthorized");
         }
+        if (IsOverQuota(account))
+        {
+            return Error(402, "quota_exceeded");
+        }
         var text = body["text"]?.GetValue<string>()?.Trim();
         var target = body["target"]?.GetValue<string>()?.Trim();
         if (string.IsNullOrEmpty(text) || (translate && string.IsNullOrEmpty(target)))

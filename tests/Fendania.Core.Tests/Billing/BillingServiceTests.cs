@@ -1,6 +1,7 @@
 using System.Globalization;
 using Fendania.Core.Billing;
 using Fendania.Core.Localization;
+using Fendania.Core.Net;
 
 namespace Fendania.Core.Tests.Billing;
 
@@ -75,6 +76,24 @@ public class BillingServiceTests
         var reset = billing.CurrentPlan!.ResetAtUtc!.Value.ToLocalTime();
         Assert.StartsWith(reset.ToString("ddd, MMM d", EnUs), QuotaDisplay.FormatResetText(billing.CurrentPlan, UiLanguage.En));
         Assert.Contains($"{reset.Month}月{reset.Day}日", QuotaDisplay.FormatResetText(billing.CurrentPlan, UiLanguage.ZhHans));
+    }
+
+    [Fact]
+    public async Task QuotaAnswerOnDictationSetsHitQuota()
+    {
+        using var device = await TestDevice.CreateAsync();
+        await device.BillingSignInAsync();
+        var billing = Billing(device);
+        using (await device.Api.SendPersonalJsonAsync("v1/usage", HttpMethod.Post, """{"words":2000}""")) { }
+        Assert.False(billing.HitQuota);
+
+        var cleanup = await Assert.ThrowsAsync<FendaniaApiException>(() => device.Api.CleanupAsync("one more sentence"));
+        var translate = await Assert.ThrowsAsync<FendaniaApiException>(() => device.Api.TranslateAsync("one more", "ja"));
+
+        Assert.Equal((402, "quota_exceeded"), (cleanup.StatusCode, cleanup.ErrorCode));
+        Assert.Equal(402, translate.StatusCode);
+        Assert.True(billing.HitQuota);
+        Assert.False(billing.CanBeginSentence());
     }
 
     [Fact]
