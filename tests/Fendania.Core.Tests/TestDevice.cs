@@ -1,3 +1,4 @@
+using Fendania.Core.Auth;
 using Fendania.Core.Diagnostics;
 using Fendania.Core.Net;
 using Fendania.Core.Storage;
@@ -38,6 +39,17 @@ public sealed class TestDevice : IDisposable
     {
         await StandIn.ServerAsync();
         return new TestDevice(NewRoot());
+    }
+
+    /// <summary>Signs this device in through AuthService, reading the code from the stand-in's outbox.</summary>
+    public async Task<string> SignInAsync(string? email = null)
+    {
+        var server = await StandIn.ServerAsync();
+        email ??= NewEmail();
+        var auth = new AuthService(Api);
+        await auth.SendCodeAsync(email);
+        await auth.VerifyCodeAsync(email, server.LatestCode(email)!);
+        return email;
     }
 
     public static string NewRoot() => Path.Combine(Path.GetTempPath(), "fendania-tests", Guid.NewGuid().ToString("N"));
