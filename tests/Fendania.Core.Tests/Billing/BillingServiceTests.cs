@@ -21,7 +21,7 @@ public class BillingServiceTests
     public async Task RefreshShowsTheFreePlanAndFlushesCountedUsage()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.BillingSignInAsync();
+        await device.SignInAsync();
         var billing = Billing(device);
 
         await billing.RefreshAsync(force: true);
@@ -44,7 +44,7 @@ public class BillingServiceTests
     public async Task FailedFlushKeepsTheCountsForTheNextRefresh()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.BillingSignInAsync();
+        await device.SignInAsync();
         var billing = Billing(device);
         var token = device.Credentials.SessionToken;
 
@@ -64,7 +64,7 @@ public class BillingServiceTests
     public async Task UsedUpWordsBlockNewSentencesAndTellTheResetDay()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.BillingSignInAsync();
+        await device.SignInAsync();
         var billing = Billing(device);
         Assert.True(billing.CanBeginSentence());
 
@@ -82,7 +82,7 @@ public class BillingServiceTests
     public async Task QuotaAnswerOnDictationSetsHitQuota()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.BillingSignInAsync();
+        await device.SignInAsync();
         var billing = Billing(device);
         using (await device.Api.SendPersonalJsonAsync("v1/usage", HttpMethod.Post, """{"words":2000}""")) { }
         Assert.False(billing.HitQuota);
@@ -100,14 +100,14 @@ public class BillingServiceTests
     public async Task PlanCacheSurvivesANewServiceOnlyForTheSameOwner()
     {
         using var device = await TestDevice.CreateAsync();
-        await device.BillingSignInAsync();
+        await device.SignInAsync();
         var billing = Billing(device);
         billing.AddRawWords("cached words");
         await billing.RefreshAsync(force: true);
 
         Assert.Equal(2, Billing(device).CurrentPlan?.WordsUsed);
 
-        device.Credentials.ClearPersonalSession();
+        await device.SignInAsync();
         billing.ResetForOwnerChange();
         Assert.Null(billing.CurrentPlan);
         Assert.Null(Billing(device).CurrentPlan);
@@ -119,7 +119,7 @@ public class BillingServiceTests
         OpenedUrls.Catch();
         var server = await StandIn.ServerAsync();
         using var device = await TestDevice.CreateAsync();
-        var email = await device.BillingSignInAsync();
+        var email = await device.SignInAsync();
         var delays = 0;
         var billing = new BillingService(device.Api, device.Credentials, device.Logger, delay: (_, _) =>
         {
@@ -147,7 +147,7 @@ public class BillingServiceTests
     {
         var server = await StandIn.ServerAsync();
         using var device = await TestDevice.CreateAsync();
-        var email = await device.BillingSignInAsync();
+        var email = await device.SignInAsync();
         server.SetCheckoutPage(email, "http://checkout.example/pay");
         var billing = Billing(device);
         var failures = new List<BillingActionFailedEventArgs>();
@@ -164,11 +164,11 @@ public class BillingServiceTests
         OpenedUrls.Catch();
         var server = await StandIn.ServerAsync();
         using var paddle = await TestDevice.CreateAsync();
-        server.SetPlanPro(await paddle.BillingSignInAsync());
+        server.SetPlanPro(await paddle.SignInAsync());
         var paddleBilling = Billing(paddle);
         await paddleBilling.RefreshAsync(force: true);
         using var apple = await TestDevice.CreateAsync();
-        server.SetPlanPro(await apple.BillingSignInAsync(), "apple");
+        server.SetPlanPro(await apple.SignInAsync(), "apple");
         var appleBilling = Billing(apple);
         await appleBilling.RefreshAsync(force: true);
 
@@ -186,7 +186,7 @@ public class BillingServiceTests
     {
         OpenedUrls.Catch();
         using var device = await TestDevice.CreateAsync();
-        await device.BillingSignInAsync();
+        await device.SignInAsync();
         var ticket = await Billing(device).OpenRedeemAsync();
         Assert.Matches("^t=[0-9a-f]{36}$", ticket!.Query.TrimStart('?'));
         Assert.Equal(new Uri(device.Api.BaseUri, "/redeem").AbsoluteUri, ticket.GetLeftPart(UriPartial.Path));
