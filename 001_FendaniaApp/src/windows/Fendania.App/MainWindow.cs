@@ -122,13 +122,19 @@ public sealed class MainWindow : Window
         _uploadSpacePage = new UploadSpacePageView(_uploads, _settings, () => WindowNative.GetWindowHandle(this));
         _shellView.SetUploadsContent(_uploadSpacePage);
 
-        _onboardingView = new SplashAndOnboardingView(_auth, null, I18n.IsChinese(_settings.ResolveUiLanguage()));
+        _onboardingView = new SplashAndOnboardingView(_auth, MicrophoneAccess.CheckSystem, I18n.IsChinese(_settings.ResolveUiLanguage()));
         _onboardingView.SplashCompleted += (_, _) =>
         {
             if (_auth.IsPersonalBindingCurrent())
             {
                 ShowMainShell();
             }
+        };
+        _onboardingView.SignedIn += (_, _) =>
+        {
+            _coordinator.HandleAccountChanged();
+            _history.ReloadForOwner(_credentials.ActiveOwner);
+            _dictionary.ReloadForOwner(_credentials.ActiveOwner);
         };
         _onboardingView.OnboardingFinished += (_, _) => ShowMainShell();
         _updater = new WindowsAppUpdater(new FendaniaApiClient(_credentials, _logger), _credentials, _logger, version.Build);

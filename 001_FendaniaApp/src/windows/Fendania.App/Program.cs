@@ -16,7 +16,7 @@ public static class Program
         {
             var context = new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread());
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-            _ = new FendaniaApplication();
+            new FendaniaApplication();
         });
     }
 }

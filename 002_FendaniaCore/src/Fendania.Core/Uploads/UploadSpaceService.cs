@@ -34,6 +34,9 @@ public sealed class UploadSpaceService
     /// <summary>The current owner's index; null until loaded (or after the owner changed).</summary>
     public UploadIndex? Index => Volatile.Read(ref _index);
 
+    /// <summary>The account signed in now; a page keeps what it paints to this owner.</summary>
+    public string? Owner => _credentials.ActiveOwner;
+
     /// <summary>Raised after <see cref="Index"/> changed (loaded, or dropped for a new owner).</summary>
     public event EventHandler? IndexChanged;
 
