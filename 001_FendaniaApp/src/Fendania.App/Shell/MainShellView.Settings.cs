@@ -30,6 +30,7 @@ public sealed partial class MainShellView
     // Hotkey capture: the slot being recorded and the keys of the chord.
     private sealed record HotkeyCapture(Button Slot, bool Translation, int? ReplacingIndex);
     private HotkeyCapture? _capture;
+    private Button? _endedSlot;
     private readonly HashSet<uint> _keysDown = new();
     private readonly HashSet<uint> _chord = new();
     private (bool Translation, string Message)? _hotkeyError;
@@ -505,7 +506,8 @@ public sealed partial class MainShellView
 
     private void BeginCapture(Button slot, bool translation, int? index)
     {
-        if (_capture?.Slot == slot)
+        // The slot of a finished capture is replaced; its late click (Space/Enter key up) is ignored.
+        if (_capture?.Slot == slot || _endedSlot == slot)
             return;
         if (_capture is not null)
             EndCapture();
@@ -576,6 +578,7 @@ public sealed partial class MainShellView
 
     private void EndCapture()
     {
+        _endedSlot = _capture?.Slot;
         _capture = null;
         _keysDown.Clear();
         _chord.Clear();
