@@ -11,6 +11,7 @@ public sealed partial class StubServer
 {
     public const long UploadPartSize = 5L * 1024 * 1024;
     public const long FreeUploadFileLimit = 25L * 1024 * 1024;
+    public const long ProUploadFileLimit = 1024L * 1024 * 1024;
 
     private readonly object _uploadsGate = new();
     private readonly Dictionary<string, StoredUpload> _uploads = new(StringComparer.Ordinal);
@@ -38,14 +39,15 @@ public sealed partial class StubServer
         app.MapGet("/v1/uploads", (HttpRequest request) => WithAccount(request, account =>
         {
             var files = _uploads.Values.Where(f => f.Account == account).OrderByDescending(f => f.AtMs);
+            var pro = IsUploadPro(account);
             return Results.Json(new
             {
-                plan = "free",
+                plan = pro ? "pro" : "free",
                 used = UsedSpace(account),
                 limit = SpaceOf(account),
-                fileLimit = FreeUploadFileLimit,
+                fileLimit = pro ? ProUploadFileLimit : FreeUploadFileLimit,
                 keepDays = UploadRetentionOptions.DefaultDays,
-                keepMax = UploadRetentionOptions.DefaultDays,
+                keepMax = KeepMaxOf(account),
                 partSize = UploadPartSize,
                 files = files.Select(f => FileJson(request, f)).ToArray()
             });
@@ -162,22 +164,35 @@ public sealed partial class StubServer
         }
     }
 
+    /// <summary>The plan comes from the billing stand-in: Pro once a test's SetPlanPro made it so.</summary>
+    private bool IsUploadPro(string account)
+    {
+        lock (_billingGate)
+        {
+            return BillingOf(account).ProSource is not null;
+        }
+    }
+
+    private int KeepMaxOf(string account) => IsUploadPro(account) ? 30 : UploadRetentionOptions.DefaultDays;
+
     private long SpaceOf(string account) =>
-        _uploadSpace.TryGetValue(account, out var space) ? space : UploadIndex.DefaultFreeSpaceBytes;
+        _uploadSpace.TryGetValue(account, out var space) ? space
+        : IsUploadPro(account) ? UploadIndex.DefaultProSpaceBytes : UploadIndex.DefaultFreeSpaceBytes;
 
     private long UsedSpace(string account) => _uploads.Values.Where(f => f.Account == account).Sum(f => (long)f.Bytes.Length);
 
     private IResult? Refusal(string account, long size)
     {
-        if (size > FreeUploadFileLimit)
+        var fileLimit = IsUploadPro(account) ? ProUploadFileLimit : FreeUploadFileLimit;
+        if (size > fileLimit)
         {
-            return Error(413, "file_too_large", new { fileLimit = FreeUploadFileLimit });
+            return Error(413, "file_too_large", new { fileLimit });
         }
         var limit = SpaceOf(account);
         return UsedSpace(account) + size > limit ? Error(413, "storage_full", new { limit }) : null;
     }
 
-    private static PendingUpload? PendingOf(string account, JsonObject body)
+    private PendingUpload? PendingOf(string account, JsonObject body)
     {
         var name = body["name"]?.GetValue<string>()?.Trim();
         var size = body["size"]?.GetValue<long>() ?? -1;
@@ -186,7 +201,7 @@ public sealed partial class StubServer
             return null;
         }
         var type = body["type"]?.GetValue<string>() is { Length: > 0 } given ? given : UploadClassifier.GuessMimeType(name);
-        var days = Math.Min(UploadRetentionOptions.Normalize(body["keepDays"]?.GetValue<int>() ?? 0), UploadRetentionOptions.DefaultDays);
+        var days = Math.Min(UploadRetentionOptions.Normalize(body["keepDays"]?.GetValue<int>() ?? 0), KeepMaxOf(account));
         return new PendingUpload(account, name, type, size, days);
     }
 

@@ -62,6 +62,12 @@ public sealed class UploadSpaceServiceTests
         Assert.Equal((413, "storage_full"), (full.StatusCode, full.ErrorCode));
         Assert.Equal((413, "file_too_large"), (tooLarge.StatusCode, tooLarge.ErrorCode));
         Assert.Equal((0L, 1024L * 1024), (uploads.Index!.Used, uploads.Index.Limit));
+
+        // Pro keeps files up to 30 days; a free account's choice is held to its 7.
+        var kept = await uploads.UploadAsync(WriteFile(device, "a.txt", 10), 30);
+        server.SetPlanPro(email);
+        var keptPro = await uploads.UploadAsync(WriteFile(device, "b.txt", 10), 30);
+        Assert.Equal((7, 30, "pro", 30), (kept.DaysLeft(), keptPro.DaysLeft(), uploads.Index!.Plan, uploads.Index.KeepMax));
     }
 
     [Fact]
