@@ -89,7 +89,7 @@ public static class UtteranceHistory
             return null;
         }
         var saved = history.Record(entry, saveHistory, retentionDays);
-        if (saved is not null && outcome.Pcm is { Length: > 0 } pcm
+        if (saved is not null && !outcome.Cancelled && outcome.Pcm is { Length: > 0 } pcm
             && !history.SaveAudio(saved.Id, pcm))
         {
             logSink?.Invoke("history audio not saved");
