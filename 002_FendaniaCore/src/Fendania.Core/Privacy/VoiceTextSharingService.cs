@@ -19,8 +19,6 @@ public sealed class VoiceTextSharingService
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
     }
 
-    public bool Enabled => _settings.Current.VoiceTextSharing;
-
     /// <summary>
     /// Sets the consent. Withdrawing takes effect locally at once; giving it waits for the server to record it.
     /// </summary>
