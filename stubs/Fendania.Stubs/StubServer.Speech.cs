@@ -22,29 +22,29 @@ public sealed partial class StubServer
     private readonly Dictionary<string, List<SpeechConnection>> _speechConnections = new(StringComparer.Ordinal);
 
     /// <summary>Test switch: the account's next speech connection is dropped (no close frame) once it received this much audio.</summary>
-    public void DropSpeechConnection(string account, int afterAudioMs)
+    public void DropSpeechConnection(string email, int afterAudioMs)
     {
-        lock (_gate) FaultsOf(account).DropAfterMs = afterAudioMs;
+        lock (_gate) FaultsOf(email.Trim().ToLowerInvariant()).DropAfterMs = afterAudioMs;
     }
 
     /// <summary>Test switch: the account's next speech connection is closed with <paramref name="code"/> after its config.</summary>
-    public void CloseSpeechConnection(string account, int code)
+    public void CloseSpeechConnection(string email, int code)
     {
-        lock (_gate) FaultsOf(account).CloseCode = code;
+        lock (_gate) FaultsOf(email.Trim().ToLowerInvariant()).CloseCode = code;
     }
 
     /// <summary>Test switch: while set, finalize requests of the account are never answered.</summary>
-    public void IgnoreSpeechFinalize(string account, bool ignore)
+    public void IgnoreSpeechFinalize(string email, bool ignore)
     {
-        lock (_gate) FaultsOf(account).IgnoreFinalize = ignore;
+        lock (_gate) FaultsOf(email.Trim().ToLowerInvariant()).IgnoreFinalize = ignore;
     }
 
     /// <summary>Audio (ms) each speech connection of the account received, oldest first; relay connections are marked.</summary>
-    public IReadOnlyList<(int AudioMs, bool Relay)> SpeechConnectionsOf(string account)
+    public IReadOnlyList<(int AudioMs, bool Relay)> SpeechConnectionsOf(string email)
     {
         lock (_gate)
         {
-            return _speechConnections.TryGetValue(account, out var list)
+            return _speechConnections.TryGetValue(email.Trim().ToLowerInvariant(), out var list)
                 ? list.Select(c => (c.Recognizer.AudioMs, c.Relay)).ToList()
                 : [];
         }
