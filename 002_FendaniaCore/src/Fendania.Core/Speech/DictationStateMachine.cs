@@ -360,7 +360,6 @@ public sealed class DictationStateMachine
             await session.ShutdownAsync("cancelled").ConfigureAwait(false);
             await session.DisposeAsync().ConfigureAwait(false);
         }
-        PrewarmRelay();
 
         byte[]? audioPcm = null;
         if (keepForHistory && pcmChunks != null && pcmChunks.Count > 0 && pcmBytes > 0)
