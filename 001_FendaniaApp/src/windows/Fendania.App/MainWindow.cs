@@ -14,6 +14,7 @@ using Fendania.Core.Diagnostics;
 using Fendania.Core.Localization;
 using Fendania.Core.Net;
 using Fendania.Core.Privacy;
+using Fendania.Core.Session;
 using Fendania.Core.Storage;
 using Fendania.Core.Sync;
 using Fendania.Core.Text;
