@@ -85,6 +85,8 @@ public sealed partial class MainShellView : Grid
         _deleteAccount = deleteAccount;
         _hasMicPermission = hasMicPermission;
         _builtLanguage = Lang;
+        _homeScroller = new ScrollViewer { Content = _homeStack };
+        _settingsScroller = new ScrollViewer { Content = _settingsStack };
 
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -122,8 +124,6 @@ public sealed partial class MainShellView : Grid
         Grid.SetColumn(content, 1);
         Children.Add(content);
 
-        _homeScroller = new ScrollViewer { Content = _homeStack };
-        _settingsScroller = new ScrollViewer { Content = _settingsStack };
         _historyPage = new HistoryPageView(history, settings, reclean, windowHandle);
 
         _history.HistoryChanged += (_, _) => ShellUi.SafeEnqueue(DispatcherQueue, "shell-home", () =>
