@@ -24,7 +24,7 @@ public sealed class DictationRig : IAsyncDisposable
         Email = email;
         Signal = signal;
         Mic = new GeneratedMicSource(signal, speed: 4);
-        Settings = new AppSettingsStore(device.Credentials, new NoStartup());
+        Settings = new AppSettingsStore(device.Credentials);
         History = new HistoryStore(device.Credentials);
         Dictionary = new DictionaryStore(device.Credentials);
         Sessions = new FakeAudioSessions(
@@ -106,11 +106,6 @@ public sealed class DictationRig : IAsyncDisposable
         await Relay.DisposeAsync();
         Hotkeys.Dispose();
         Device.Dispose();
-    }
-
-    private sealed class NoStartup : IStartupRegistration
-    {
-        public void SetEnabled(bool enabled) { }
     }
 }
 

@@ -32,7 +32,7 @@ public sealed class WasapiMicCaptureSource : IMicCaptureSource
             CloseLocked();
             _enumerator = new MMDeviceEnumerator();
             _device = string.IsNullOrEmpty(deviceId)
-                ? _enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications)
+                ? _enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console)
                 : _enumerator.GetDevice(deviceId);
             _capture = new WasapiRecorderBuilder()
                 .WithDevice(_device)
