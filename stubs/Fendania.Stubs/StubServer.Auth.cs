@@ -1,5 +1,5 @@
 // Stand-in for the Fendania API's sign-in, device and account endpoints. Codes are not mailed:
-// each one goes to Outbox and the console. Accounts, devices and sessions live in memory.
+// each one goes to the outbox (LatestCode) and the console. Accounts, devices and sessions live in memory.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -19,9 +19,6 @@ public sealed partial class StubServer
 
     /// <summary>Seconds before another code may be sent to the same address.</summary>
     public int CodeCooldownSeconds { get; set; } = 60;
-
-    /// <summary>Every code sent, oldest first.</summary>
-    public IReadOnlyList<(string Email, string Code)> Outbox => _outbox.ToArray();
 
     public string? LatestCode(string email) =>
         _outbox.LastOrDefault(m => m.Email == email.Trim().ToLowerInvariant()).Code;

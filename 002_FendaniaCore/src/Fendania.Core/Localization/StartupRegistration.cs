@@ -24,7 +24,7 @@ public sealed class WindowsRegistryStartupRegistration : IStartupRegistration
         using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath, writable: true);
         if (enabled && Environment.ProcessPath is { Length: > 0 } exe)
         {
-            key.SetValue(ValueName, $"\"{exe}\" --startup", RegistryValueKind.String);
+            key.SetValue(ValueName, $"\"{exe}\"", RegistryValueKind.String);
         }
         else
         {
