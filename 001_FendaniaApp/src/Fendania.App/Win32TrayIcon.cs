@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Fendania.Core.Localization;
+using static Fendania.App.Win32Window;
 
 namespace Fendania.App;
 
@@ -15,7 +16,7 @@ public sealed class Win32TrayIcon : IDisposable
     private const int QuitCommand = 2;
 
     private readonly WndProc _wndProc;
-    private readonly Thread? _thread;
+    private readonly Thread _thread;
     private IntPtr _hwnd;
     private IntPtr _icon;
     private bool _ownsIcon;
@@ -24,11 +25,12 @@ public sealed class Win32TrayIcon : IDisposable
     public Win32TrayIcon()
     {
         _wndProc = WindowProc;
-        if (!OperatingSystem.IsWindows()) return;
         var ready = new ManualResetEventSlim();
-        _thread = new Thread(() => Run(ready)) { IsBackground = true, Name = "Fendania tray" };
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
+        _thread = Start("Fendania tray", "FendaniaTrayWindow", _wndProc, 0, 0, 0, hwnd =>
+        {
+            _hwnd = hwnd;
+            AddIcon();
+        }, ready);
         ready.Wait(TimeSpan.FromSeconds(2));
     }
 
@@ -41,34 +43,7 @@ public sealed class Win32TrayIcon : IDisposable
         if (_hwnd != IntPtr.Zero)
         {
             PostMessage(_hwnd, WM_CLOSE, 0, 0);
-            if (_thread is not null && _thread != Thread.CurrentThread) _thread.Join(TimeSpan.FromSeconds(2));
-        }
-    }
-
-    private void Run(ManualResetEventSlim ready)
-    {
-        var instance = GetModuleHandle(null);
-        var windowClass = new WNDCLASSEX
-        {
-            cbSize = (uint)Marshal.SizeOf<WNDCLASSEX>(),
-            lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_wndProc),
-            hInstance = instance,
-            lpszClassName = "FendaniaTrayWindow",
-        };
-        RegisterClassEx(ref windowClass);
-        _hwnd = CreateWindowEx(0, windowClass.lpszClassName, "Fendania", WS_POPUP, 0, 0, 0, 0,
-            IntPtr.Zero, IntPtr.Zero, instance, IntPtr.Zero);
-        if (_hwnd != IntPtr.Zero)
-        {
-            AddIcon();
-        }
-        ready.Set();
-        if (_hwnd == IntPtr.Zero) return;
-
-        while (GetMessage(out var message, IntPtr.Zero, 0, 0) > 0)
-        {
-            TranslateMessage(ref message);
-            DispatchMessage(ref message);
+            if (_thread != Thread.CurrentThread) _thread.Join(TimeSpan.FromSeconds(2));
         }
     }
 
@@ -146,15 +121,9 @@ public sealed class Win32TrayIcon : IDisposable
         else if (command == QuitCommand) QuitRequested?.Invoke(this, EventArgs.Empty);
     }
 
-    private delegate IntPtr WndProc(IntPtr hwnd, uint message, IntPtr wParam, IntPtr lParam);
-
     private const uint WM_NULL = 0x0000;
-    private const uint WM_DESTROY = 0x0002;
-    private const uint WM_CLOSE = 0x0010;
     private const uint WM_LBUTTONUP = 0x0202;
     private const uint WM_RBUTTONUP = 0x0205;
-    private const uint WM_APP = 0x8000;
-    private const uint WS_POPUP = 0x80000000;
     private const uint NIM_ADD = 0x0;
     private const uint NIM_DELETE = 0x2;
     private const uint NIF_MESSAGE = 0x1;
@@ -193,74 +162,8 @@ public sealed class Win32TrayIcon : IDisposable
         public IntPtr hBalloonIcon;
     }
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASSEX
-    {
-        public uint cbSize;
-        public uint style;
-        public IntPtr lpfnWndProc;
-        public int cbClsExtra;
-        public int cbWndExtra;
-        public IntPtr hInstance;
-        public IntPtr hIcon;
-        public IntPtr hCursor;
-        public IntPtr hbrBackground;
-        public string? lpszMenuName;
-        public string lpszClassName;
-        public IntPtr hIconSm;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct POINT
-    {
-        public int X;
-        public int Y;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSG
-    {
-        public IntPtr hwnd;
-        public uint message;
-        public IntPtr wParam;
-        public IntPtr lParam;
-        public uint time;
-        public POINT pt;
-    }
-
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern bool Shell_NotifyIcon(uint message, ref NOTIFYICONDATA data);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr GetModuleHandle(string? moduleName);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern ushort RegisterClassEx(ref WNDCLASSEX windowClass);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern IntPtr CreateWindowEx(uint exStyle, string className, string windowName, uint style,
-        int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr DefWindowProc(IntPtr hwnd, uint message, IntPtr wParam, IntPtr lParam);
-
-    [DllImport("user32.dll")]
-    private static extern bool DestroyWindow(IntPtr hwnd);
-
-    [DllImport("user32.dll")]
-    private static extern int GetMessage(out MSG message, IntPtr hwnd, uint filterMin, uint filterMax);
-
-    [DllImport("user32.dll")]
-    private static extern bool TranslateMessage(ref MSG message);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr DispatchMessage(ref MSG message);
-
-    [DllImport("user32.dll")]
-    private static extern bool PostMessage(IntPtr hwnd, uint message, nint wParam, nint lParam);
-
-    [DllImport("user32.dll")]
-    private static extern void PostQuitMessage(int exitCode);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern IntPtr LoadImage(IntPtr instance, string name, uint type, int cx, int cy, uint load);
