@@ -10,7 +10,7 @@ namespace Fendania.App;
 /// </summary>
 public sealed class Win32TrayIcon : IDisposable
 {
-    private const uint CallbackMessage = WM_APP + 1;
+    private const uint CallbackMessage = WmApp + 1;
     private const uint IconId = 1;
     private const int OpenCommand = 1;
     private const int QuitCommand = 2;
@@ -42,7 +42,7 @@ public sealed class Win32TrayIcon : IDisposable
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
         if (_hwnd != IntPtr.Zero)
         {
-            PostMessage(_hwnd, WM_CLOSE, 0, 0);
+            PostMessage(_hwnd, WmClose, 0, 0);
             if (_thread != Thread.CurrentThread) _thread.Join(TimeSpan.FromSeconds(2));
         }
     }
@@ -51,17 +51,17 @@ public sealed class Win32TrayIcon : IDisposable
     {
         var iconPath = Path.Combine(AppContext.BaseDirectory, "Fendania.ico");
         _icon = File.Exists(iconPath)
-            ? LoadImage(IntPtr.Zero, iconPath, IMAGE_ICON, 0, 0, LR_LOADFROMFILE | LR_DEFAULTSIZE)
+            ? LoadImage(IntPtr.Zero, iconPath, ImageIcon, 0, 0, LrLoadFromFile | LrDefaultSize)
             : IntPtr.Zero;
         _ownsIcon = _icon != IntPtr.Zero;
         if (!_ownsIcon) _icon = LoadIcon(IntPtr.Zero, IDI_APPLICATION);
 
         var data = NewIconData();
-        data.uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP;
+        data.uFlags = NifMessage | NifIcon | NifTip;
         data.uCallbackMessage = CallbackMessage;
         data.hIcon = _icon;
         data.szTip = "Fendania";
-        Shell_NotifyIcon(NIM_ADD, ref data);
+        Shell_NotifyIcon(NimAdd, ref data);
     }
 
     private NOTIFYICONDATA NewIconData() => new()
@@ -81,21 +81,21 @@ public sealed class Win32TrayIcon : IDisposable
             case CallbackMessage:
                 switch ((uint)(lParam.ToInt64() & 0xFFFF))
                 {
-                    case WM_LBUTTONUP:
+                    case WmLButtonUp:
                         OpenRequested?.Invoke(this, EventArgs.Empty);
                         break;
-                    case WM_RBUTTONUP:
+                    case WmRButtonUp:
                         ShowMenu(hwnd);
                         break;
                 }
                 return IntPtr.Zero;
-            case WM_CLOSE:
+            case WmClose:
                 var data = NewIconData();
-                Shell_NotifyIcon(NIM_DELETE, ref data);
+                Shell_NotifyIcon(NimDelete, ref data);
                 if (_ownsIcon) DestroyIcon(_icon);
                 DestroyWindow(hwnd);
                 return IntPtr.Zero;
-            case WM_DESTROY:
+            case WmDestroy:
                 _hwnd = IntPtr.Zero;
                 PostQuitMessage(0);
                 return IntPtr.Zero;
@@ -108,35 +108,35 @@ public sealed class Win32TrayIcon : IDisposable
     {
         var lang = I18n.Resolve(I18n.PreferenceSystem);
         var menu = CreatePopupMenu();
-        AppendMenu(menu, MF_STRING, OpenCommand, I18n.L(lang, "Open Fendania", "打开 Fendania"));
-        AppendMenu(menu, MF_SEPARATOR, 0, null);
-        AppendMenu(menu, MF_STRING, QuitCommand, I18n.L(lang, "Quit", "退出"));
+        AppendMenu(menu, MfString, OpenCommand, I18n.L(lang, "Open Fendania", "打开 Fendania"));
+        AppendMenu(menu, MfSeparator, 0, null);
+        AppendMenu(menu, MfString, QuitCommand, I18n.L(lang, "Quit", "退出"));
         GetCursorPos(out var point);
         // The menu closes on a click elsewhere only while its owner is the foreground window.
         SetForegroundWindow(hwnd);
-        var command = TrackPopupMenu(menu, TPM_RETURNCMD | TPM_RIGHTBUTTON | TPM_NONOTIFY, point.X, point.Y, 0, hwnd, IntPtr.Zero);
-        PostMessage(hwnd, WM_NULL, 0, 0);
+        var command = TrackPopupMenu(menu, TpmReturnCmd | TpmRightButton | TpmNoNotify, point.X, point.Y, 0, hwnd, IntPtr.Zero);
+        PostMessage(hwnd, WmNull, 0, 0);
         DestroyMenu(menu);
         if (command == OpenCommand) OpenRequested?.Invoke(this, EventArgs.Empty);
         else if (command == QuitCommand) QuitRequested?.Invoke(this, EventArgs.Empty);
     }
 
-    private const uint WM_NULL = 0x0000;
-    private const uint WM_LBUTTONUP = 0x0202;
-    private const uint WM_RBUTTONUP = 0x0205;
-    private const uint NIM_ADD = 0x0;
-    private const uint NIM_DELETE = 0x2;
-    private const uint NIF_MESSAGE = 0x1;
-    private const uint NIF_ICON = 0x2;
-    private const uint NIF_TIP = 0x4;
-    private const uint IMAGE_ICON = 1;
-    private const uint LR_LOADFROMFILE = 0x10;
-    private const uint LR_DEFAULTSIZE = 0x40;
-    private const uint MF_STRING = 0x0;
-    private const uint MF_SEPARATOR = 0x800;
-    private const uint TPM_RIGHTBUTTON = 0x2;
-    private const uint TPM_NONOTIFY = 0x80;
-    private const uint TPM_RETURNCMD = 0x100;
+    private const uint WmNull = 0x0000;
+    private const uint WmLButtonUp = 0x0202;
+    private const uint WmRButtonUp = 0x0205;
+    private const uint NimAdd = 0x0;
+    private const uint NimDelete = 0x2;
+    private const uint NifMessage = 0x1;
+    private const uint NifIcon = 0x2;
+    private const uint NifTip = 0x4;
+    private const uint ImageIcon = 1;
+    private const uint LrLoadFromFile = 0x10;
+    private const uint LrDefaultSize = 0x40;
+    private const uint MfString = 0x0;
+    private const uint MfSeparator = 0x800;
+    private const uint TpmRightButton = 0x2;
+    private const uint TpmNoNotify = 0x80;
+    private const uint TpmReturnCmd = 0x100;
     private static readonly IntPtr IDI_APPLICATION = new(32512);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -8,10 +8,10 @@ namespace Fendania.App;
 /// </summary>
 internal static class Win32Window
 {
-    public const uint WM_DESTROY = 0x0002;
-    public const uint WM_CLOSE = 0x0010;
-    public const uint WM_APP = 0x8000;
-    private const uint WS_POPUP = 0x80000000;
+    public const uint WmDestroy = 0x0002;
+    public const uint WmClose = 0x0010;
+    public const uint WmApp = 0x8000;
+    private const uint WsPopup = 0x80000000;
 
     public delegate IntPtr WndProc(IntPtr hwnd, uint message, IntPtr wParam, IntPtr lParam);
 
@@ -38,7 +38,7 @@ internal static class Win32Window
             lpszClassName = className,
         };
         RegisterClassEx(ref windowClass);
-        var hwnd = CreateWindowEx(exStyle, className, "Fendania", WS_POPUP, 0, 0, width, height,
+        var hwnd = CreateWindowEx(exStyle, className, "Fendania", WsPopup, 0, 0, width, height,
             IntPtr.Zero, IntPtr.Zero, instance, IntPtr.Zero);
         if (hwnd != IntPtr.Zero)
         {

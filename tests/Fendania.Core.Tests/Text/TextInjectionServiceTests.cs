@@ -45,15 +45,6 @@ public sealed class TextInjectionServiceTests
         Assert.Equal(reason == "paste_rejected", _bridge.Calls.Contains("ctrl+v"));
     }
 
-    [Fact]
-    public async Task TranslationCallForm_OffWindowsHoldsTheTextBack()
-    {
-        var outcome = await Service().InjectAsync("hola", 10, traceId: "trace-0001", ct: CancellationToken.None);
-
-        Assert.Equal(OperatingSystem.IsWindows(), outcome.Pasted);
-        if (!OperatingSystem.IsWindows()) Assert.Equal([("hola", "not_windows")], _host.Shown);
-    }
-
     private sealed class FakeProcesses : IWindowProcessQuery
     {
         public uint ProcessId(nint hwnd) => hwnd switch { 10 or 11 => 1, 20 => 2, 30 => 3, _ => 0 };

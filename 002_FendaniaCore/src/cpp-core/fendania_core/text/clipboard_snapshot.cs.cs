@@ -6,7 +6,7 @@ namespace Fendania.Core.Text;
 /// </summary>
 public sealed record ClipboardSnapshot(
     uint SequenceNumber,
-    string? UnicodeText);
+    string UnicodeText);
 
 /// <summary>
 /// 剪贴板与粘贴端口：宿主提供真实现（剪贴板读写、SendInput 发送 Ctrl+V 等）。
