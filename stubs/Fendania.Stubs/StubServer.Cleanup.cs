@@ -1,11 +1,13 @@
 // Stand-in for the Fendania API's health, cleanup and translation endpoints, and the lookup of an
 // answer lost on the way back (recovery v2). No language model serves here: cleanup tidies the text it
 // gets (fillers dropped, spaces collapsed, dictionary spellings, capital and final stop) and translation
-// marks that tidied text with its target. A test can switch faults on for its own account.
+// marks that tidied text with its target; the words of each text go to the account's week. A test can
+// switch faults on for its own account.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Fendania.Core.Billing;
 
 namespace Fendania.Stubs;
 
@@ -87,6 +89,10 @@ public sealed partial class StubServer
             ["engine"] = translate ? "stand-in-translate" : "stand-in-cleanup",
             ["server_ms"] = (int)clock.ElapsedMilliseconds,
         };
+        lock (_billingGate)
+        {
+            BillingOf(account).WordsUsed += WordCounter.CountWords(text);
+        }
         if (request.Headers["X-Fendania-Recovery"].ToString() == "2" && requestId.Length > 0)
         {
             _keptAnswers[requestId] = (account, answer);

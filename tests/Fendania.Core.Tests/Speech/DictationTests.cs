@@ -1,4 +1,5 @@
 using Fendania.Core.Audio;
+using Fendania.Core.Billing;
 using Fendania.Core.Input;
 using Fendania.Core.Speech;
 using Fendania.Core.Storage;
@@ -42,6 +43,11 @@ public sealed class DictationTests
         Assert.Equal(TwoWordsRaw, entry!.Raw);
         Assert.Equal(outcome.FinalText, rig.History.Query().Single().Clean);
         Assert.Equal(HistoryAudioStore.Wav(outcome.Pcm), rig.History.ReadAudio(entry.Id));
+
+        // The server counted the words it cleaned (AppCoordinator counts only raw or fallback words).
+        var billing = new BillingService(rig.Device.Api, rig.Device.Credentials, rig.Device.Logger);
+        await billing.RefreshAfterUtteranceAsync();
+        Assert.Equal(2, billing.CurrentPlan!.WordsUsed);
 
         // The relay connection of the next utterance is parked with this access's ticket.
         for (var i = 0; i < 100 && !rig.Relay.HasWarmSlot; i++) await Task.Delay(20);

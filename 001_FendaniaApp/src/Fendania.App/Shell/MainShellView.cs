@@ -168,7 +168,7 @@ public sealed partial class MainShellView : Grid
         switch (_route)
         {
             case "history":
-                _historyPage.EnsureTheme();
+                _historyPage.Rebuild();
                 _page.Child = _historyPage;
                 break;
             case "uploads":

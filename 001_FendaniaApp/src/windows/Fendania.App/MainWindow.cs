@@ -136,6 +136,7 @@ public sealed class MainWindow : Window
             _coordinator.HandleAccountChanged();
             _history.ReloadForOwner(_credentials.ActiveOwner);
             _dictionary.ReloadForOwner(_credentials.ActiveOwner);
+            ApplyTheme(_settings.ResolveThemePreference());
         };
         _onboardingView.OnboardingFinished += (_, _) => ShowMainShell();
         _updater = new WindowsAppUpdater(new FendaniaApiClient(_credentials, _logger), _credentials, _logger, version.Build);
@@ -148,6 +149,7 @@ public sealed class MainWindow : Window
             _coordinator.HandleAccountChanged();
             _history.ReloadForOwner(_credentials.ActiveOwner);
             _dictionary.ReloadForOwner(_credentials.ActiveOwner);
+            ApplyTheme(_settings.ResolveThemePreference());
             ShowOnboarding(OnboardingStep.EmailSignIn);
         };
         Activated += (_, args) =>
@@ -172,9 +174,10 @@ public sealed class MainWindow : Window
             {
                 args.Cancel = true;
                 AppWindow.Hide();
-                return;
             }
-
+        };
+        Closed += (_, _) =>
+        {
             _coordinator.Dispose();
             _trayIcon.Dispose();
         };

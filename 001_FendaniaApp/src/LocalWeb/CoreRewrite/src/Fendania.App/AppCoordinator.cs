@@ -137,6 +137,7 @@ public sealed class AppCoordinator : IDisposable
         _billing.ResetForOwnerChange();
         _uploads.HandleAccountChanged();
         _settings.ReloadForActiveOwner();
+        RebindHotkeys();
     }
 
     public void OnSessionReady()
