@@ -62,6 +62,35 @@ public sealed class CloudSyncTests
     }
 
     [Fact]
+    public async Task J16_Dictionary_terms_added_and_removed_on_one_device_reach_the_other()
+    {
+        var email = TestDevice.NewEmail();
+        var a = await Side.SignedInAsync(email);
+        var b = await Side.SignedInAsync(email);
+        await a.Personal.SetCloudSyncAsync(true);
+        await b.Personal.SetCloudSyncAsync(true);
+        var wordsA = new DictionaryStore(a.Device.Credentials);
+        var wordsB = new DictionaryStore(b.Device.Credentials);
+
+        // The dictionary page changes the store and syncs the term; B syncs as AppCoordinator.OnSessionReady does.
+        wordsA.Add("Fendania");
+        await wordsA.SyncTermAsync(a.Personal, "Fendania", removed: false);
+        await wordsB.SyncAsync(b.Personal, []);
+        Assert.Equal(["Fendania"], wordsB.ActiveTerms);
+
+        wordsA.Remove("Fendania");
+        await wordsA.SyncTermAsync(a.Personal, "Fendania", removed: true);
+        await wordsB.SyncAsync(b.Personal, []);
+        Assert.Empty(wordsB.ActiveTerms);
+
+        // A record already taken is not applied again over B's own later change.
+        wordsB.Add("Fendania");
+        await wordsB.SyncTermAsync(b.Personal, "Fendania", removed: false);
+        await wordsB.SyncAsync(b.Personal, []);
+        Assert.Equal(["Fendania"], wordsB.ActiveTerms);
+    }
+
+    [Fact]
     public async Task Clearing_cloud_data_pauses_sync_changes_the_epoch_and_replays_local_history()
     {
         var email = TestDevice.NewEmail();

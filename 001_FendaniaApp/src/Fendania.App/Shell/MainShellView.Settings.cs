@@ -127,8 +127,8 @@ public sealed partial class MainShellView
         clearCloud.Click += async (_, _) =>
         {
             if (await ConfirmAsync(L("Clear cloud data?", "清除云端数据？"),
-                    L("Synced settings and history are removed from the cloud and cloud sync turns off. Data on this computer stays.",
-                        "云端同步的设置和历史将被删除，云同步随之关闭。本机数据保留。"),
+                    L("Synced dictionary and history are removed from the cloud and cloud sync turns off. Data on this computer stays.",
+                        "云端同步的词典和历史将被删除，云同步随之关闭。本机数据保留。"),
                     L("Clear", "清除"))
                 && await RunAsync("clear-cloud", () => _personalSync.ClearCloudDataAsync(ApplySyncHistory)))
             {
@@ -139,7 +139,7 @@ public sealed partial class MainShellView
         };
         _settingsStack.Children.Add(ShellUi.GroupHeader(L("Sync and privacy", "同步与隐私")));
         _settingsStack.Children.Add(ShellUi.SettingsCard(p,
-            ShellUi.SettingsRow(L("Cloud sync", "云同步"), L("Sync settings and dictionary across your devices, end-to-end encrypted.", "在你的设备间同步设置和词典，端到端加密。"),
+            ShellUi.SettingsRow(L("Cloud sync", "云同步"), L("Sync your dictionary across your devices, end-to-end encrypted.", "在你的设备间同步词典，端到端加密。"),
                 BoundToggle(s.CloudSyncEnabled, "settings-cloud-sync", on => _ = SetCloudSyncAsync(on)), p),
             ShellUi.SettingsRow(L("Sync history", "同步历史"), L("Also sync history, end-to-end encrypted. Needs cloud sync.", "同时同步历史，端到端加密。需先开启云同步。"), historySync, p),
             ShellUi.SettingsRow(L("Cloud data", "云端数据"), string.Empty, clearCloud, p),
@@ -419,6 +419,7 @@ public sealed partial class MainShellView
             {
                 _dictionary.Add(term);
                 RebuildDictionary();
+                SyncDictionary(term, removed: false);
             }
         }
         add.Click += (_, _) => AddTerm();
@@ -440,6 +441,7 @@ public sealed partial class MainShellView
             {
                 _dictionary.Remove(term);
                 RebuildDictionary();
+                SyncDictionary(term, removed: true);
             };
             Grid row = ShellUi.SettingsRow(term, string.Empty, remove, p);
             row.Padding = new Thickness(0);
@@ -450,6 +452,18 @@ public sealed partial class MainShellView
             L("Your words", "你的词"),
             L("Names and terms Fendania should recognize and write as you spell them.", "让 Fendania 认得并按你的写法输出的名字和词语。"),
             body, p));
+    }
+
+    private void SyncDictionary(string term, bool removed)
+    {
+        if (_settings.Current.CloudSyncEnabled)
+        {
+            _ = RunAsync("dictionary-sync", async () =>
+            {
+                await _dictionary.SyncTermAsync(_personalSync, term, removed);
+                RebuildDictionary();
+            });
+        }
     }
 
     // ---------- Shortcuts (HotkeyListRules) ----------

@@ -11,6 +11,9 @@ namespace Fendania.Core.Sync;
 /// </summary>
 public sealed class DictionaryStore
 {
+    /// <summary>The personalization category of dictionary terms (AuthService.SupportedPersonalCategories).</summary>
+    public const string SyncCategory = "words";
+
     private readonly DpapiCredentialStore _credentials;
     private readonly object _gate = new();
     private string _owner = DpapiCredentialStore.LocalOwner;
@@ -77,6 +80,29 @@ public sealed class DictionaryStore
             SaveLocked();
         }
         return true;
+    }
+
+    /// <summary>Sends a sealed "words" operation for a term added or removed here (deleted when removed), as the
+    /// dictionary page does with cloud sync on, then takes what that sync brings.</summary>
+    public Task SyncTermAsync(PersonalizationSyncClient sync, string term, bool removed, CancellationToken cancellationToken = default)
+    {
+        var fields = new Dictionary<string, object?> { ["term"] = term.Trim() };
+        return SyncAsync(sync, [sync.SealOperation(SyncCategory, term.Trim(), fields, removed)], cancellationToken);
+    }
+
+    /// <summary>Syncs the personalization operations, then takes the "words" records this sync brought:
+    /// an upsert adds its term, a delete removes it. Records taken before are not applied again.</summary>
+    public async Task SyncAsync(PersonalizationSyncClient sync, IReadOnlyList<PersonalWireOperation> outgoing, CancellationToken cancellationToken = default)
+    {
+        var known = sync.Records;
+        await sync.SyncOperationsAsync(outgoing, cancellationToken).ConfigureAwait(false);
+        foreach (var record in sync.Records.Except(known))
+        {
+            if (record.Category == SyncCategory && record.Fields.TryGetValue("term", out var term) && term.GetString() is { } text)
+            {
+                _ = record.Deleted ? Remove(text) : Add(text);
+            }
+        }
     }
 
     private void SaveLocked()

@@ -145,7 +145,7 @@ public sealed class AppCoordinator : IDisposable
         _ = _billing.RefreshAsync(true);
         _ = _uploads.RefreshIndexAsync();
         if (_settings.Current.CloudSyncEnabled)
-            _ = _personalSync.SyncOperationsAsync(Array.Empty<PersonalWireOperation>());
+            _ = _dictionary.SyncAsync(_personalSync, Array.Empty<PersonalWireOperation>());
         if (_settings.Current.SyncHistory)
             _ = _historySync.SyncOnceAsync(_settings.Current.HistoryDays);
     }
