@@ -62,8 +62,8 @@ namespace Fendania.Core.Auth
             return new SplashFrameState(
                 ElapsedSeconds: s,
                 StrokeProgress: body,
-                FillProgress: eye,
-                EyeOpacity: beak,
+                FillProgress: beak,
+                EyeOpacity: eye,
                 WordmarkOpacity: wordmarkOpacity,
                 WordmarkOffsetY: wordmarkOffsetY,
                 IsCompleted: elapsedSeconds >= TotalDurationSeconds);

@@ -18,7 +18,7 @@ public sealed class DictationRig : IAsyncDisposable
 {
     public const int OtherAppPid = 4242;
 
-    private DictationRig(TestDevice device, string email, byte[] signal)
+    private DictationRig(TestDevice device, string email, byte[] signal, bool micFailsToStop)
     {
         Device = device;
         Email = email;
@@ -33,7 +33,7 @@ public sealed class DictationRig : IAsyncDisposable
             new AudioSessionSnapshot("self", Environment.ProcessId, false, false));
         Hotkeys = new GlobalHotkeyManager(HotkeyPlatform);
         Machine = new DictationStateMachine(
-            new MicPrewarmEngine(Mic),
+            new MicPrewarmEngine(micFailsToStop ? new MicFailingToStop(Mic) : Mic),
             new AudioDuckingCoordinator(Sessions, device.Credentials.RootDirectory),
             new BubbleSoundPlayer(Cues),
             Hotkeys,
@@ -63,11 +63,11 @@ public sealed class DictationRig : IAsyncDisposable
     public List<DictationOutcome> Outcomes { get; } = new();
 
     /// <summary>A signed-in device whose microphone will play <paramref name="signal"/>.</summary>
-    public static async Task<DictationRig> CreateAsync(byte[] signal)
+    public static async Task<DictationRig> CreateAsync(byte[] signal, bool micFailsToStop = false)
     {
         var device = await TestDevice.CreateAsync();
         var email = await device.SignInAsync();
-        return new DictationRig(device, email, signal);
+        return new DictationRig(device, email, signal, micFailsToStop);
     }
 
     /// <summary>The hotkey, as AppCoordinator.HandleHotkeyAsync starts an utterance; returns once the signal was spoken.</summary>
@@ -132,6 +132,26 @@ public sealed class FakeAudioSessions(params AudioSessionSnapshot[] sessions) : 
             _sessions[sessionInstanceId] = session with { IsMuted = mute };
             return true;
         }
+    }
+}
+
+/// <summary>A microphone that stops, then reports the device gone.</summary>
+public sealed class MicFailingToStop(IMicCaptureSource inner) : IMicCaptureSource
+{
+    public event EventHandler<PcmAudioFrame>? FrameCaptured
+    {
+        add => inner.FrameCaptured += value;
+        remove => inner.FrameCaptured -= value;
+    }
+
+    public Task OpenAsync(string? deviceId, CancellationToken cancellationToken) => inner.OpenAsync(deviceId, cancellationToken);
+    public Task StartAsync(CancellationToken cancellationToken) => inner.StartAsync(cancellationToken);
+    public ValueTask DisposeAsync() => inner.DisposeAsync();
+
+    public async Task StopAsync()
+    {
+        await inner.StopAsync();
+        throw new IOException("The microphone was removed.");
     }
 }
 

@@ -76,6 +76,27 @@ public sealed class DictationTests
     }
 
     [Fact]
+    public async Task J5_AFailedStartOrStopEndsTheUtteranceAndReleasesWhatItHeld()
+    {
+        // Signed out: the speech access is refused, so the hotkey's utterance ends at once.
+        await using var refused = await DictationRig.CreateAsync(TwoWords);
+        refused.Device.Credentials.ClearPersonalSession();
+        await refused.Machine.ToggleAsync();
+        Assert.Equal(DictationPhase.Idle, refused.Machine.Phase);
+        Assert.Equal(["recording", "hide"], refused.Overlay.Calls);
+        Assert.False(refused.Sessions["music"].IsMuted);
+        Assert.Empty(refused.HotkeyPlatform.Registered);
+
+        // The microphone fails as it stops: the error reaches the caller, and the next hotkey starts again.
+        await using var rig = await DictationRig.CreateAsync(TwoWords, micFailsToStop: true);
+        await rig.StartAsync();
+        await Assert.ThrowsAsync<IOException>(() => rig.Machine.StopAndProcessAsync());
+        Assert.Equal(DictationPhase.Idle, rig.Machine.Phase);
+        Assert.Equal(["recording", "cleaning", "hide"], rig.Overlay.Calls);
+        Assert.DoesNotContain(GlobalHotkeyManager.EscapeCancelHotkeyId, rig.HotkeyPlatform.Registered);
+    }
+
+    [Fact]
     public async Task J7_EscapeWhileRecordingCancelsAndKeepsTheRawText()
     {
         await using var rig = await DictationRig.CreateAsync(TwoWords);

@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using Fendania.Core.Audio;
 using Fendania.Core.Net;
 using Fendania.Core.Speech;
@@ -52,6 +53,69 @@ public sealed class SonioxSessionTests
         Assert.Empty(failures);
         // The first word was final (it ended at 1 s) before the drop, so only the audio after it is sent again.
         Assert.Equal([1800, 2600 - 1000], server.SpeechConnectionsOf(email).Select(c => c.AudioMs));
+    }
+
+    [Fact]
+    public async Task AudioThatArrivesWhileReconnectingIsSentAfterTheReplay()
+    {
+        using var device = await TestDevice.CreateAsync();
+        var email = await device.SignInAsync();
+        (await StandIn.ServerAsync()).DropSpeechConnection(email, afterAudioMs: 1800);
+        Func<CancellationToken, Task<SonioxAccess>> fetch = ct => device.Api.FetchSonioxAccessAsync(false, null, false, null, ct);
+        var reconnecting = new TaskCompletionSource();
+        var resume = new TaskCompletionSource();
+        await using var session = new SonioxSession(device.Logger);
+        session.BeginUtterance();
+        await session.StartAsync(await fetch(CancellationToken.None), async ct =>
+        {
+            reconnecting.TrySetResult();
+            await resume.Task;
+            return await fetch(ct);
+        }, ["en"]);
+
+        // The drop comes after 1.8 s of audio; the rest is spoken while the session reconnects.
+        var dropAt = PcmAudioFormat.BytesForDurationMs(1800);
+        session.SendAudio(TwoWords.AsSpan(0, dropAt));
+        await reconnecting.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        session.SendAudio(TwoWords.AsSpan(dropAt));
+        resume.SetResult();
+
+        Assert.Equal("lalalalala lala", await session.EndUtteranceAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(1, session.ReconnectCount);
+    }
+
+    [Fact]
+    public async Task ARecognitionErrorFailsTheSessionOnce()
+    {
+        using var device = await TestDevice.CreateAsync();
+        var session = new SonioxSession(device.Logger, () => new ErrorSocket());
+        await using var _ = session;
+        var failures = new List<string>();
+        session.Failed += (_, reason) => failures.Add(reason);
+        session.BeginUtterance();
+        await session.StartAsync(SonioxAccess.Direct("key"), _ => throw new InvalidOperationException(), ["en"]);
+        for (var i = 0; i < 100 && !session.IsClosed; i++) await Task.Delay(20);
+
+        Assert.Equal(["recognition_failed"], failures);
+    }
+
+    /// <summary>A speech socket whose server answers the config with a recognition error.</summary>
+    private sealed class ErrorSocket : ISpeechWebSocket
+    {
+        private bool _answered;
+        public WebSocketState State => WebSocketState.Open;
+        public Task ConnectAsync(Uri uri, IReadOnlyDictionary<string, string>? headers, CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task SendTextAsync(string text, CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task SendBinaryAsync(ReadOnlyMemory<byte> data, CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task CloseAsync(WebSocketCloseStatus closeStatus, string? statusDescription, CancellationToken cancellationToken) => Task.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+
+        public async Task<SpeechWebSocketReceiveResult> ReceiveAsync(CancellationToken cancellationToken)
+        {
+            if (_answered) await Task.Delay(Timeout.Infinite, cancellationToken);
+            _answered = true;
+            return new(SpeechWebSocketMessageType.Text, "{\"error_type\":\"bad_request\"}"u8.ToArray());
+        }
     }
 
     [Fact]

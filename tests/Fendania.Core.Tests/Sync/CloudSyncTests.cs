@@ -144,6 +144,32 @@ public sealed class CloudSyncTests
         Assert.Equal("Fendania", record.Fields["term"].GetString());
         Assert.False(record.Deleted);
         Assert.Equal(older.Id, Assert.Single(b.Personal.Quarantined).Id);
+
+        // Operations sealed one right after another carry increasing clocks, so the later one wins.
+        var clocks = Enumerable.Range(0, 20).Select(_ => a.Personal.SealOperation("words", "Fendania", new(), deleted: true).Clock).ToList();
+        Assert.Equal(clocks.Distinct().Order(), clocks);
+    }
+
+    [Fact]
+    public async Task J16_A_record_sealed_with_another_key_is_skipped_and_the_rest_of_the_sync_is_taken()
+    {
+        var email = TestDevice.NewEmail();
+        var a = await Side.SignedInAsync(email);
+        var b = await Side.SignedInAsync(email);
+        await a.Personal.SetCloudSyncAsync(true);
+        await b.Personal.SetCloudSyncAsync(true);
+        var wordsB = new DictionaryStore(b.Device.Credentials);
+
+        // A seals one term under a key the account no longer has, then one under its key.
+        var key = a.Secret("sync.")!;
+        a.Device.Credentials.SetAccountScopedSecret("sync." + a.Account, Convert.ToHexString(RandomNumberGenerator.GetBytes(PersonalCrypto.KeyBytesLength)).ToLowerInvariant());
+        var unreadable = a.Personal.SealOperation("words", "Soniox", new() { ["term"] = "Soniox" }, deleted: false);
+        a.Device.Credentials.SetAccountScopedSecret("sync." + a.Account, key);
+        var readable = a.Personal.SealOperation("words", "Fendania", new() { ["term"] = "Fendania" }, deleted: false);
+        await a.Personal.SyncOperationsAsync([unreadable, readable]);
+
+        await wordsB.SyncAsync(b.Personal, []);
+        Assert.Equal(["Fendania"], wordsB.ActiveTerms);
     }
 
     [Fact]

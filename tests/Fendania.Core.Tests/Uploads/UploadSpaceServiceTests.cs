@@ -30,6 +30,12 @@ public sealed class UploadSpaceServiceTests
         using var http = new HttpClient();
         Assert.Equal(File.ReadAllBytes(clipPath), await http.GetByteArrayAsync(clip.Url));
         Assert.Equal(notes.Url, DecodeQr(QrCodeMatrix.Encode(notes.Url)));
+        // Both copies of the format information carry the same 15 bits: the first one around the top-left finder.
+        var qr = QrCodeMatrix.Encode(notes.Url);
+        var size = qr.GetLength(0);
+        Assert.Equal(
+            Enumerable.Range(0, 15).Select(i => i < 8 ? qr[8, size - 1 - i] : qr[size - 15 + i, 8]),
+            Enumerable.Range(0, 15).Select(i => i < 6 ? qr[i, 8] : i < 8 ? qr[i + 1, 8] : i == 8 ? qr[8, 7] : qr[8, 14 - i]));
 
         Assert.Equal(["clip.mp4"], UploadClassifier.FilterAndSort(index.Files, folderFilter: UploadFolder.Video).Select(f => f.Name));
         Assert.Equal(["notes.txt"], UploadClassifier.FilterAndSort(index.Files, "NOTE").Select(f => f.Name));

@@ -138,8 +138,9 @@ public sealed class Win32HotkeyPlatform : IHotkeyPlatform, IModifierChordHotkeyP
                 catch (Exception ex) { failure = ex; }
                 finally { done.Set(); }
             });
+            // Posted under the lock, so Dispose's WM_QUIT cannot come before it.
+            PostThreadMessage(_threadId, WmInvoke, IntPtr.Zero, IntPtr.Zero);
         }
-        PostThreadMessage(_threadId, WmInvoke, IntPtr.Zero, IntPtr.Zero);
         done.Wait();
         if (failure is not null) throw failure;
         return result;

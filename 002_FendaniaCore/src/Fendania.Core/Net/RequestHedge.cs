@@ -103,7 +103,7 @@ public static class RequestHedge
                 cancel?.Invoke(loser);
                 return new HedgeResult<T>(value, true, remainingWinner);
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException oce || oce.CancellationToken != cancellationToken)
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -115,7 +115,7 @@ public static class RequestHedge
                 throw;
             }
         }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested && ex.CancellationToken != cancellationToken)
         {
             await CancelAllAndDrainAsync(primaryCts, hedgeCts, primaryTask, hedgeTask, cancel).ConfigureAwait(false);
             throw new OperationCanceledException(cancellationToken);

@@ -162,10 +162,10 @@ public sealed class DictationStateMachine
         };
         _mic.FrameCaptured += _frameHandler;
 
-        await _mic.BeginUtteranceCaptureAsync(micDeviceId, cts.Token).ConfigureAwait(false);
-
         try
         {
+            await _mic.BeginUtteranceCaptureAsync(micDeviceId, cts.Token).ConfigureAwait(false);
+
             var access = await _accessProvider(cts.Token).ConfigureAwait(false);
             _lastAccess = access;
             if (_utteranceEpoch != epoch || cts.IsCancellationRequested)
@@ -181,8 +181,12 @@ public sealed class DictationStateMachine
         {
             // Escape cancel path.
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // The microphone or the speech session could not start: end the utterance instead of recording into nothing.
+            _logger.Write("dictation start failed: " + ex.GetType().Name);
+            if (_utteranceEpoch == epoch)
+                await CancelAsync(keepForHistory: false).ConfigureAwait(false);
         }
     }
 
@@ -299,6 +303,7 @@ public sealed class DictationStateMachine
         catch (Exception ex)
         {
             failure = ex;
+            FinishToIdle(epoch, session);
         }
         finally
         {

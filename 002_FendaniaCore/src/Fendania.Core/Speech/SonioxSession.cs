@@ -425,8 +425,13 @@ public sealed class SonioxSession : IAsyncDisposable
             _socket = socket;
             _taskOnRelay = useRelay;
             _taskOpened = true;
+            // Audio that arrived while reconnecting is newer than the replay: queue it after the replay.
+            var live = new List<OutboundSpeechFrame>();
+            while (_sendBuffer.Next() is { } queued) live.Add(queued);
             foreach (var slice in replaySlices)
                 _sendBuffer.Append(new OutboundSpeechFrame.Binary(slice));
+            foreach (var queued in live)
+                _sendBuffer.Append(queued);
             if (finalizeImmediately || _pendingFinalize || _endWaiter is not null)
             {
                 _pendingFinalize = false;
@@ -625,7 +630,7 @@ public sealed class SonioxSession : IAsyncDisposable
 
         if (err is not null)
         {
-            Failed?.Invoke(this, err);
+            // TriggerFailureLocked has raised Failed already.
             return;
         }
         if (firstText)

@@ -364,14 +364,14 @@ public static class QrCodeMatrix
         for (int i = 0; i <= 5; i++)
         {
             bool dark = ((bits >> i) & 1) != 0;
-            modules[8, i] = dark;
+            modules[i, 8] = dark;
         }
-        modules[8, 7] = ((bits >> 6) & 1) != 0;
+        modules[7, 8] = ((bits >> 6) & 1) != 0;
         modules[8, 8] = ((bits >> 7) & 1) != 0;
-        modules[7, 8] = ((bits >> 8) & 1) != 0;
+        modules[8, 7] = ((bits >> 8) & 1) != 0;
         for (int i = 9; i < 15; i++)
         {
-            modules[14 - i, 8] = ((bits >> i) & 1) != 0;
+            modules[8, 14 - i] = ((bits >> i) & 1) != 0;
         }
         for (int i = 0; i < 8; i++)
         {

@@ -127,6 +127,10 @@ public sealed class LiveTextWriter
         }
 
         var replacedScope = new TextRange(_anchor, _hasWritten ? _insertedText.Length : _replaceLength);
+        if (_hasWritten && !string.Equals(SubstringSafe(current, replacedScope), _insertedText, StringComparison.Ordinal))
+        {
+            return Detach("content_changed");
+        }
         var finalCount = current.Length - replacedScope.Length + text.Length;
         var finalSelection = new TextRange(_anchor + text.Length, 0);
 

@@ -76,7 +76,7 @@ public sealed class WindowsAppUpdater
                 HttpMethod.Get,
                 headers: NoStoreHeaders,
                 allowSessionTokenAuth: !personal,
-                allowInviteAuth: personal,
+                allowInviteAuth: !personal,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 
             var parsed = ParseAndValidateResponse(document.RootElement, _currentBuild);

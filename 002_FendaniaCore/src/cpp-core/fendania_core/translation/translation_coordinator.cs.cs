@@ -116,7 +116,7 @@ public sealed class VoiceTranslationCoordinator
             var translatedText = string.IsNullOrWhiteSpace(translateResponse.Text)
                 ? trimmedRaw
                 : translateResponse.Text.Trim();
-            var usedFallback = false;
+            var usedFallback = string.IsNullOrWhiteSpace(translateResponse.Text);
 
             var isTranslated = TranslationHistoryRule.IsTranslated(
                 requested: true,

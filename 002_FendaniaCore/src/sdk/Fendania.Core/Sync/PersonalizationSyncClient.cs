@@ -86,7 +86,8 @@ public sealed class PersonalizationSyncClient
         lock (_gate)
         {
             generation = _nextGeneration++;
-            clock = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), _nextClock++);
+            clock = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), _nextClock);
+            _nextClock = clock + 1;
         }
 
         var plaintext = JsonSerializer.SerializeToUtf8Bytes(fields);
@@ -286,9 +287,18 @@ public sealed class PersonalizationSyncClient
         {
             foreach (var op in operations)
             {
-                var fields = string.IsNullOrEmpty(op.Payload)
-                    ? new Dictionary<string, JsonElement>()
-                    : OpenOperation(op, key);
+                Dictionary<string, JsonElement> fields;
+                try
+                {
+                    fields = string.IsNullOrEmpty(op.Payload)
+                        ? new Dictionary<string, JsonElement>()
+                        : OpenOperation(op, key);
+                }
+                catch (CryptographicException)
+                {
+                    // Not sealed with this key: skip the record, keep the rest of the batch and the cursor moving.
+                    continue;
+                }
                 var record = new PersonalRecord(
                     op.Id,
                     op.Category,

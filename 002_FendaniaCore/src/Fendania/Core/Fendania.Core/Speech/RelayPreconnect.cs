@@ -115,6 +115,8 @@ namespace Fendania.Core.Speech
                     }
                     else
                     {
+                        // An overlapping prepare parked its socket first: release it.
+                        if (_slot != null) _ = DisposeSlotAsync(_slot);
                         _slot = slot;
                         _ = RunPingLoopAsync(slot);
                         return;
@@ -159,6 +161,7 @@ namespace Fendania.Core.Speech
             }
 
             slot.Cts.Cancel( /* free the keepalive task */ );
+            slot.Cts.Dispose();
             return slot.Socket;
         }
 

@@ -244,7 +244,7 @@ public sealed record DesktopHomeSummary
             series.Add((day, label, words, isToday));
         }
 
-        var maxNonToday = series.Count > 0 ? series.Max(r => r.Words) : 0;
+        var maxNonToday = series.Where(r => !r.IsToday).Select(r => r.Words).DefaultIfEmpty(0).Max();
 
         var bars = new List<DesktopHomeBar>(count);
         for (var i = 0; i < series.Count; i++)

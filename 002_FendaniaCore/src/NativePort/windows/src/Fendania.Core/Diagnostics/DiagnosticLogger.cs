@@ -208,7 +208,7 @@ public sealed class DiagnosticLogger
             DateTimeOffset now = _clock();
             var row = new SortedDictionary<string, object?>(StringComparer.Ordinal)
             {
-                ["timestamp"] = now.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
+                ["timestamp"] = now.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
                 ["timestamp_ms"] = Math.Max(0, now.ToUnixTimeMilliseconds()),
                 ["uptime_ms"] = Math.Max(0, ProcessUptime.ElapsedMilliseconds),
                 ["session_id"] = _sessionId,
