@@ -59,6 +59,7 @@ public sealed class HistoryPageView : Grid
     private const int PageSize = 30;
 
     private MediaPlayer? _player;
+    private InMemoryRandomAccessStream? _playerStream;
     private string? _playingId;
     private bool _paused;
     private double _duration;
@@ -659,6 +660,7 @@ public sealed class HistoryPageView : Grid
         try
         {
             InMemoryRandomAccessStream stream = new();
+            _playerStream = stream;
             await stream.WriteAsync(wav.AsBuffer());
             stream.Seek(0);
             _player ??= CreatePlayer();
@@ -711,6 +713,8 @@ public sealed class HistoryPageView : Grid
             {
             }
         }
+        _playerStream?.Dispose();
+        _playerStream = null;
         if (previous is not null)
             RefreshRow(previous);
     }

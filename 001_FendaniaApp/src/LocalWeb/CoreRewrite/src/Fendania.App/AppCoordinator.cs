@@ -94,7 +94,8 @@ public sealed class AppCoordinator : IDisposable
             postProcess: PostProcessUtteranceAsync,
             relayPreconnect: _relayPreconnect);
 
-        _stateMachine.UtteranceCompleted += (_, outcome) => _ = HandleUtteranceCompletedAsync(outcome);
+        _stateMachine.UtteranceCompleted += (_, outcome) => _ = HandleUtteranceCompletedAsync(outcome).ContinueWith(
+            t => _logger.Write("utterance delivery failed: " + t.Exception!.GetBaseException().GetType().Name), TaskContinuationOptions.OnlyOnFaulted);
         _quotaWindow.UpgradeRequested += (_, _) => _ = _billing.StartCheckoutAsync();
         _hotkeys.DictationTriggered += (_, _) => _ = HandleHotkeyAsync(translateRequested: false);
         _hotkeys.TranslationTriggered += (_, _) => _ = HandleHotkeyAsync(translateRequested: true);
