@@ -76,9 +76,11 @@ internal sealed class Win32ClipboardAndPasteBridge : IClipboardAndPasteBridge
         }
 
         var result = fallback;
+        var state = 0; // 1 once the work runs, 2 once the caller gave up waiting for it
         using var done = new ManualResetEventSlim(false);
         _work.Add(() =>
         {
+            if (Interlocked.CompareExchange(ref state, 1, 0) != 0) return;
             try
             {
                 result = func();
@@ -92,7 +94,10 @@ internal sealed class Win32ClipboardAndPasteBridge : IClipboardAndPasteBridge
                 done.Set();
             }
         });
-        return done.Wait(TimeSpan.FromSeconds(2)) ? result : fallback;
+        if (done.Wait(TimeSpan.FromSeconds(2))) return result;
+        // Too late: work still queued must not run after the caller has moved on to its fallback.
+        Interlocked.CompareExchange(ref state, 2, 0);
+        return fallback;
     }
 
     private ClipboardSnapshot CaptureSnapshotOnSta()

@@ -266,8 +266,8 @@ public sealed class AppCoordinator : IDisposable
         _pillWindow.Dispose();
         _detachedWindow.Dispose();
         _quotaWindow.Dispose();
-        _micPrewarm.DisposeAsync();
-        _micSource.DisposeAsync();
-        _relayPreconnect.DisposeAsync();
+        _micPrewarm.DisposeAsync().AsTask().Wait();
+        _micSource.DisposeAsync().AsTask().Wait();
+        _relayPreconnect.DisposeAsync().AsTask().Wait();
     }
 }
