@@ -44,14 +44,14 @@ public static class CleanupBudget
     /// </summary>
     public static Dictionary<string, object?> BudgetFields(string text, TimeSpan stopToRequest)
     {
-        int t = text?.Length ?? 0;
+        int inputChars = text?.Length ?? 0;
         int budgetMs = (int)TotalFor(text).TotalMilliseconds;
-        int req = Math.Max(0, (int)Math.Round(stopToRequest.TotalMilliseconds));
+        int stopToRequestMs = Math.Max(0, (int)Math.Round(stopToRequest.TotalMilliseconds));
         return new Dictionary<string, object?>(StringComparer.Ordinal)
         {
-            ["input_chars"] = t,
+            ["input_chars"] = inputChars,
             ["budget_ms"] = budgetMs,
-            ["stop_to_request_ms"] = req,
+            ["stop_to_request_ms"] = stopToRequestMs,
         };
     }
 
@@ -61,14 +61,14 @@ public static class CleanupBudget
     /// </summary>
     public static Dictionary<string, object?> FallbackFields(string text, TimeSpan stopToFallback)
     {
-        int t = text?.Length ?? 0;
+        int inputChars = text?.Length ?? 0;
         int budgetMs = (int)TotalFor(text).TotalMilliseconds;
-        int sfb = Math.Max(0, (int)Math.Round(stopToFallback.TotalMilliseconds));
+        int stopToFallbackMs = Math.Max(0, (int)Math.Round(stopToFallback.TotalMilliseconds));
         return new Dictionary<string, object?>(StringComparer.Ordinal)
         {
-            ["input_chars"] = t,
+            ["input_chars"] = inputChars,
             ["budget_ms"] = budgetMs,
-            ["stop_to_fallback_ms"] = sfb,
+            ["stop_to_fallback_ms"] = stopToFallbackMs,
         };
     }
     #endregion
@@ -80,7 +80,7 @@ public static class CleanupBudget
     /// - 残時間ゼロ：処理を起動せず `cleanup_budget_fallback` を記録し、
     ///   生テキストを `fallback_budget_exhausted` として返す。
     /// - それ以外は送信前に `cleanup_budget` を記録し、処理を ThreadPool で実行する。
-    /// - 正常完了：処理の返したテキスト（空なら生テキスト）と error を返す。
+    /// - 正常完了：処理の返したテキスト（空なら生テキスト）と engine を返す。
     /// - 処理の例外：生テキストを `fallback_error` として返す。
     /// - 残時間超過：処理をキャンセルし、生テキストを `fallback_timeout` として返す。
     /// - 外部キャンセル：観測イベントを書かずにキャンセルとして終わる。
@@ -88,7 +88,7 @@ public static class CleanupBudget
     public static async Task<CleanupGateResult> RunAsync(
         string? rawText,
         TimeSpan elapsedSinceStop,
-        Func<TimeSpan, CancellationToken, Task<(string Text, string? Error)>> operation,
+        Func<TimeSpan, CancellationToken, Task<(string Text, string? Engine)>> operation,
         DiagnosticLogger? logger = null,
         string? traceId = null,
         CancellationToken cancellationToken = default)
@@ -118,12 +118,12 @@ public static class CleanupBudget
             {
                 try
                 {
-                    (string resultText, string? error) =
+                    (string resultText, string? engine) =
                         await operation(remaining, linkedCts.Token).ConfigureAwait(false);
                     if (gate.TryClaim())
                     {
                         string effective = string.IsNullOrEmpty(resultText) ? text : resultText;
-                        tcs.TrySetResult(new CleanupGateResult(effective, false, error, false));
+                        tcs.TrySetResult(new CleanupGateResult(effective, false, engine, false));
                     }
                 }
                 catch (OperationCanceledException)

@@ -243,7 +243,7 @@ public sealed class DictationStateMachine
 
             rawText = session is null
                 ? latestTranscript
-                : await session.EndUtteranceAsync(TimeSpan.FromSeconds(5), cts?.Token ?? CancellationToken.None)
+                : await session.EndUtteranceAsync(SonioxSession.FinalizeTimeout, cts?.Token ?? CancellationToken.None)
                     .ConfigureAwait(false);
 
             if (IsCancelledOrStale(epoch, cts))

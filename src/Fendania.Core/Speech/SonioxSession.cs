@@ -41,9 +41,9 @@ public sealed class SonioxSession : IAsyncDisposable
     private string _partialText = string.Empty;
     private DateTimeOffset _lastServerMessageUtc = DateTimeOffset.UtcNow;
     private DateTimeOffset _lastAudioSentUtc = DateTimeOffset.MinValue;
-    private bool _taskOnRelay;
-    private bool _taskOpened;
-    private bool _taskGotMessage;
+    private bool _socketOnRelay;
+    private bool _socketOpened;
+    private bool _socketGotMessage;
     private bool _pendingFinalize;
     private string _recoveryText = string.Empty;
 
@@ -63,7 +63,7 @@ public sealed class SonioxSession : IAsyncDisposable
     public TimeSpan FinalizeCap { get; set; } = TimeSpan.FromSeconds(20);
     public TimeSpan FinalizeStallTimeout { get; set; } = TimeSpan.FromSeconds(3);
     public TimeSpan UnsentStallTimeout { get; set; } = TimeSpan.FromSeconds(6);
-    public TimeSpan StallTimeout { get; set; } = TimeSpan.FromSeconds(8);
+    public TimeSpan StallTimeout { get; set; } = TimeSpan.FromSeconds(StallSeconds);
 
     private static long Now => Environment.TickCount64;
 
@@ -106,8 +106,8 @@ public sealed class SonioxSession : IAsyncDisposable
         {
             ["model"] = "stt-rt-v5",
             ["audio_format"] = "s16le",
-            ["sample_rate"] = 16000,
-            ["num_channels"] = 1,
+            ["sample_rate"] = PcmAudioFormat.SampleRate,
+            ["num_channels"] = PcmAudioFormat.Channels,
             ["context"] = context,
             ["enable_language_identification"] = true
         };
@@ -207,9 +207,9 @@ public sealed class SonioxSession : IAsyncDisposable
             _endWaiter = waiter;
             EnqueueFinalizeLocked(FinalizationKind.End);
         }
-        var cap = Now;
+        var waitStartedAt = Now;
         var finalizeTimeout = timeout ?? FinalizeTimeout;
-        using var linked = cancellationToken.Register(() => _ = ShutdownAsync("cancelled"));
+        using var cancelRegistration = cancellationToken.Register(() => _ = ShutdownAsync("cancelled"));
         while (true)
         {
             ISpeechWebSocket? oldSocket = null;
@@ -237,11 +237,11 @@ public sealed class SonioxSession : IAsyncDisposable
                     else if (_finalizeSentAt.HasValue && Now - _finalizeSentAt.Value >= FinalizeStallTimeout.TotalMilliseconds &&
                         DateTimeOffset.UtcNow - _lastServerMessageUtc >= FinalizeStallTimeout)
                         stallReason = "finalize_stalled";
-                    else if (!_finalizeSentAt.HasValue && Now - Math.Max(cap, _connectionOpenedAt) >= UnsentStallTimeout.TotalMilliseconds)
+                    else if (!_finalizeSentAt.HasValue && Now - Math.Max(waitStartedAt, _connectionOpenedAt) >= UnsentStallTimeout.TotalMilliseconds)
                         stallReason = "finalize_unsent";
                 }
             }
-            remaining = FinalizeCap.TotalMilliseconds - (Now - cap);
+            remaining = FinalizeCap.TotalMilliseconds - (Now - waitStartedAt);
             if (remaining <= 0)
             {
                 lock (_gate) TriggerFailureLocked("finalize_cap_timeout");
@@ -263,7 +263,7 @@ public sealed class SonioxSession : IAsyncDisposable
                         _endWaiter = waiter;
                     }
                 }
-                _ = HandleConnectionLostAsync(oldSocket, oldGen, _taskOnRelay, stallReason);
+                _ = HandleConnectionLostAsync(oldSocket, oldGen, _socketOnRelay, stallReason);
             }
             await Task.Delay(25).ConfigureAwait(false);
         }
@@ -289,7 +289,7 @@ public sealed class SonioxSession : IAsyncDisposable
     {
         var audio = _utterAudio.GetBuffer();
         var count = (int)_utterAudio.Length;
-        var coveredMs = Math.Clamp(_utterAudioStartMs + _lastFinalEndMs, 0, count / 32);
+        var coveredMs = Math.Clamp(_utterAudioStartMs + _lastFinalEndMs, 0, count / PcmAudioFormat.BytesPerMillisecond);
         var lastVoicedMs = -1;
         var uncoveredVoicedMs = 0;
         for (var offset = 0; offset + 1 < count; offset += 1600)
@@ -342,7 +342,7 @@ public sealed class SonioxSession : IAsyncDisposable
 
     private void EnqueueFinalizeLocked(FinalizationKind kind)
     {
-        if (_socket is null || !_taskOpened)
+        if (_socket is null || !_socketOpened)
         {
             _pendingFinalize = true;
             return;
@@ -365,10 +365,10 @@ public sealed class SonioxSession : IAsyncDisposable
             token = _sessionCts.Token;
             _connectionGeneration++;
             generation = _connectionGeneration;
-            _taskOpened = false;
+            _socketOpened = false;
             _connectionOpenedAt = Now;
             _finalizeSentAt = null;
-            _taskGotMessage = false;
+            _socketGotMessage = false;
             _lastFinalEndMs = 0;
             _lastServerMessageUtc = DateTimeOffset.UtcNow;
         }
@@ -423,8 +423,8 @@ public sealed class SonioxSession : IAsyncDisposable
                 return;
             }
             _socket = socket;
-            _taskOnRelay = useRelay;
-            _taskOpened = true;
+            _socketOnRelay = useRelay;
+            _socketOpened = true;
             // Audio that arrived while reconnecting is newer than the replay: queue it after the replay.
             var live = new List<OutboundSpeechFrame>();
             while (_sendBuffer.Next() is { } queued) live.Add(queued);
@@ -484,7 +484,7 @@ public sealed class SonioxSession : IAsyncDisposable
         }
         catch
         {
-            await HandleConnectionLostAsync(socket, generation, _taskOnRelay, "audio_send_failed").ConfigureAwait(false);
+            await HandleConnectionLostAsync(socket, generation, _socketOnRelay, "audio_send_failed").ConfigureAwait(false);
         }
     }
 
@@ -503,7 +503,7 @@ public sealed class SonioxSession : IAsyncDisposable
                         lock (_gate) { TriggerFailureLocked("speech_rejected"); }
                         return;
                     }
-                    await HandleConnectionLostAsync(socket, generation, _taskOnRelay, "connection_closed").ConfigureAwait(false);
+                    await HandleConnectionLostAsync(socket, generation, _socketOnRelay, "connection_closed").ConfigureAwait(false);
                     return;
                 }
 
@@ -517,7 +517,7 @@ public sealed class SonioxSession : IAsyncDisposable
         catch (OperationCanceledException) { }
         catch
         {
-            await HandleConnectionLostAsync(socket, generation, _taskOnRelay, "connection_lost").ConfigureAwait(false);
+            await HandleConnectionLostAsync(socket, generation, _socketOnRelay, "connection_lost").ConfigureAwait(false);
         }
     }
 
@@ -538,7 +538,7 @@ public sealed class SonioxSession : IAsyncDisposable
                 }
                 if (stalled)
                 {
-                    await HandleConnectionLostAsync(socket, generation, _taskOnRelay, "stalled").ConfigureAwait(false);
+                    await HandleConnectionLostAsync(socket, generation, _socketOnRelay, "stalled").ConfigureAwait(false);
                     return;
                 }
             }
@@ -558,7 +558,7 @@ public sealed class SonioxSession : IAsyncDisposable
         {
             if (_closed || _connectionGeneration != generation || !ReferenceEquals(_socket, socket)) return;
             _lastServerMessageUtc = DateTimeOffset.UtcNow;
-            _taskGotMessage = true;
+            _socketGotMessage = true;
 
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
@@ -613,10 +613,10 @@ public sealed class SonioxSession : IAsyncDisposable
 
                 if (root.TryGetProperty("finished", out var finEl) && finEl.ValueKind == JsonValueKind.True && !isFinished)
                 {
-                    var wa = _endWaiter;
-                    if (wa is not null && !wa.Task.IsCompleted)
+                    var endWaiter = _endWaiter;
+                    if (endWaiter is not null && !endWaiter.Task.IsCompleted)
                     {
-                        _ = Task.Run(() => HandleConnectionLostAsync(socket, generation, _taskOnRelay, "finished_without_ack"));
+                        _ = Task.Run(() => HandleConnectionLostAsync(socket, generation, _socketOnRelay, "finished_without_ack"));
                     }
                 }
 
@@ -674,7 +674,7 @@ public sealed class SonioxSession : IAsyncDisposable
             {
                 if (_relayRoute.MarkFailed(reason))
                     _logger.Event("cleanup_transport", _traceId, new Dictionary<string, object>
-                    { ["reason"] = reason, ["phase"] = _taskGotMessage ? "after_first_message" : "before_first_message" });
+                    { ["reason"] = reason, ["phase"] = _socketGotMessage ? "after_first_message" : "before_first_message" });
                 canReconnect = _inUtterance && _access is not null;
             }
             else if (isStall ? _stallReconnects < MaxStallReconnects : _reconnects < MaxReconnects)

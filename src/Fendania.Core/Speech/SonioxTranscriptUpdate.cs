@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Fendania.Core.Speech
 {
     public sealed record SonioxTranscriptUpdate(string FinalText, string PartialText);

@@ -8,7 +8,7 @@ namespace Fendania.Core.Speech;
 public sealed class SpeechSendBuffer
 {
     /// <summary>Ten minutes of 16 kHz mono PCM16, as DictationStateMachine.MaxRecordedPcmBytes.</summary>
-    public const int MaxBytes = 19_200_000;
+    public const int MaxBytes = DictationStateMachine.MaxRecordedPcmBytes;
 
     private readonly Queue<OutboundSpeechFrame> _frames = new();
     private readonly object _gate = new();

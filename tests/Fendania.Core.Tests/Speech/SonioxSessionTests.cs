@@ -159,7 +159,7 @@ public sealed class SonioxSessionTests
         using var device = await TestDevice.CreateAsync();
         var email = await device.SignInAsync();
         (await StandIn.ServerAsync()).SetCleanupFault(email, CleanupFault.StallFirstAttempt);
-        Func<TimeSpan, CancellationToken, Task<(string Text, string? Error)>> cleanup = async (_, ct) =>
+        Func<TimeSpan, CancellationToken, Task<(string Text, string? Engine)>> cleanup = async (_, ct) =>
         {
             var answer = await device.Api.CleanupAsync("um lala", cancellationToken: ct);
             return (answer.Text, answer.Engine);
