@@ -141,7 +141,7 @@ public sealed class AuthService
         credentials.Email = email;
         credentials.AccountId = cleanAccount;
         credentials.PersonalBindingToken = binding;
-        credentials.ActiveOwner = cleanAccount ?? "local";
+        credentials.ActiveOwner = cleanAccount ?? DpapiCredentialStore.LocalOwner;
     }
 
     public async Task ResolvePersonalAccountAsync(CancellationToken cancellationToken = default)

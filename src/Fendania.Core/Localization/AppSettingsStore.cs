@@ -284,8 +284,8 @@ public sealed class AppSettingsStore
 
     internal string SettingsPath(string owner)
     {
-        var normalized = string.IsNullOrWhiteSpace(owner) ? "local" : owner.Trim().ToLowerInvariant();
-        if (string.Equals(normalized, "local", StringComparison.Ordinal))
+        var normalized = string.IsNullOrWhiteSpace(owner) ? DpapiCredentialStore.LocalOwner : owner.Trim().ToLowerInvariant();
+        if (string.Equals(normalized, DpapiCredentialStore.LocalOwner, StringComparison.Ordinal))
         {
             return Path.Combine(_credentials.RootDirectory, "settings.local.json");
         }

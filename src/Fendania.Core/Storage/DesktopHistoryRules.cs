@@ -69,10 +69,10 @@ public static class DesktopHistoryRules
             date = zh ? $"{day.Month}月{day.Day}日" : $"{months[day.Month - 1]} {day.Day}";
             if (day.Year != today.Year) date = zh ? $"{day.Year}年{date}" : $"{date}, {day.Year}";
         }
-        var today_ = language is { } lang ? I18n.L(lang, "Today", "今天") : zh ? "今天" : "Today";
-        var yesterday = language is { } lang2 ? I18n.L(lang2, "Yesterday", "昨天") : zh ? "昨天" : "Yesterday";
-        if (day.Date == today.Date) return today_ + " · " + date;
-        if (day.Date == today.Date.AddDays(-1)) return yesterday + " · " + date;
+        var todayLabel = language is { } lang ? I18n.L(lang, "Today", "今天") : zh ? "今天" : "Today";
+        var yesterdayLabel = language is { } lang2 ? I18n.L(lang2, "Yesterday", "昨天") : zh ? "昨天" : "Yesterday";
+        if (day.Date == today.Date) return todayLabel + " · " + date;
+        if (day.Date == today.Date.AddDays(-1)) return yesterdayLabel + " · " + date;
         return date;
     }
 

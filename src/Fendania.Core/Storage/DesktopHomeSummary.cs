@@ -86,10 +86,10 @@ public sealed record DesktopHomeSummary
 
         var today = nowLocal.Date;
         var agg = new Dictionary<DateTime, (int Words, long AudioMs, int Count)>();
-        var raw = new List<HistoryEntry>();
+        var allEntries = new List<HistoryEntry>();
         foreach (var e in entries)
         {
-            raw.Add(e);
+            allEntries.Add(e);
             if (e.Cancelled == true)
             {
                 continue;
@@ -163,7 +163,7 @@ public sealed record DesktopHomeSummary
 
         var bars14 = BuildBars(14, agg, today, zh, culture);
         var bars30 = BuildBars(30, agg, today, zh, culture);
-        var recent = raw.OrderByDescending(e => e.DateMs).ThenBy(e => e.Id, StringComparer.Ordinal).Take(3)
+        var recent = allEntries.OrderByDescending(e => e.DateMs).ThenBy(e => e.Id, StringComparer.Ordinal).Take(3)
             .Select(e =>
             {
                 var cancelled = e.Cancelled == true;
@@ -250,8 +250,8 @@ public sealed record DesktopHomeSummary
         for (var i = 0; i < series.Count; i++)
         {
             var r = series[i];
-            var isMax = !r.IsToday && maxNonToday > 0 && r.Words > 0 && r.Words >= maxNonToday * 0.7;
-            bars.Add(new DesktopHomeBar(r.Day, r.Label, r.Words, r.IsToday, isMax, labelIndices.Contains(i)));
+            var isHigh = !r.IsToday && maxNonToday > 0 && r.Words > 0 && r.Words >= maxNonToday * 0.7;
+            bars.Add(new DesktopHomeBar(r.Day, r.Label, r.Words, r.IsToday, isHigh, labelIndices.Contains(i)));
         }
         return bars;
     }

@@ -39,7 +39,7 @@ sealed class HistoryEncryptedRow
 
 sealed class HistoryDatabaseDocument
 {
-    [JsonPropertyName("owner")] public string Owner { get; set; } = "local";
+    [JsonPropertyName("owner")] public string Owner { get; set; } = DpapiCredentialStore.LocalOwner;
     [JsonPropertyName("records")] public List<HistoryEncryptedRow> Records { get; set; } = [];
     [JsonPropertyName("operations")] public List<HistoryOperation> Operations { get; set; } = [];
 }

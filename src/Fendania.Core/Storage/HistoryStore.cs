@@ -20,7 +20,7 @@ public sealed class HistoryStore
 
     private HistoryLocalCipher? _cipher;
     private HistoryAudioStore? _audio;
-    private string _owner = "local";
+    private string _owner = DpapiCredentialStore.LocalOwner;
     private HistoryDatabaseDocument _doc = new();
     private readonly Dictionary<string, HistoryEntry> _entriesById = new(StringComparer.OrdinalIgnoreCase);
 
@@ -234,13 +234,13 @@ public sealed class HistoryStore
 
     internal void MarkOperationsAcked(IEnumerable<(string Id, string Version)> acked)
     {
-        var set = acked.Select(a => (a.Id.ToLowerInvariant(), a.Version.ToLowerInvariant())).ToHashSet();
+        var ackedKeys = acked.Select(a => (a.Id.ToLowerInvariant(), a.Version.ToLowerInvariant())).ToHashSet();
         lock (_gate)
         {
             for (var i = 0; i < _doc.Operations.Count; i++)
             {
                 var op = _doc.Operations[i];
-                if (set.Contains((op.Id.ToLowerInvariant(), op.Version.ToLowerInvariant()))) _doc.Operations[i] = op with { Pending = false };
+                if (ackedKeys.Contains((op.Id.ToLowerInvariant(), op.Version.ToLowerInvariant()))) _doc.Operations[i] = op with { Pending = false };
             }
             SaveDatabaseLocked();
         }
@@ -268,8 +268,8 @@ public sealed class HistoryStore
             {
                 var id = operation.Id.ToLowerInvariant();
                 var index = _doc.Operations.FindIndex(o => string.Equals(o.Id, id, StringComparison.OrdinalIgnoreCase));
-                var local = index >= 0 ? _doc.Operations[index].UpdatedMs : -1;
-                if (operation.UpdatedMs < local) continue;
+                var localUpdatedMs = index >= 0 ? _doc.Operations[index].UpdatedMs : -1;
+                if (operation.UpdatedMs < localUpdatedMs) continue;
                 var expired = (operation.ExpiresAtMs > 0 && operation.ExpiresAtMs <= now) || (retentionDays > 0 && operation.DateMs < legacyCutoff);
                 if (operation.Deleted || expired || remoteEntry is null)
                 {
@@ -307,8 +307,8 @@ public sealed class HistoryStore
             if (!string.Equals(loaded.Owner, owner, StringComparison.Ordinal)) throw new HistoryStorageException(HistoryStorageFailureKind.Unavailable, "History owner mismatch.");
             foreach (var row in loaded.Records)
             {
-                var sealed_ = Convert.FromBase64String(row.SealedBase64);
-                var entry = JsonSerializer.Deserialize<HistoryEntry>(_cipher.Open(sealed_, "record", row.Id)) ?? throw new HistoryStorageException(HistoryStorageFailureKind.InvalidEnvelope, "Invalid decrypted history record.");
+                var sealedRecord = Convert.FromBase64String(row.SealedBase64);
+                var entry = JsonSerializer.Deserialize<HistoryEntry>(_cipher.Open(sealedRecord, "record", row.Id)) ?? throw new HistoryStorageException(HistoryStorageFailureKind.InvalidEnvelope, "Invalid decrypted history record.");
                 _entriesById[row.Id.ToLowerInvariant()] = entry;
             }
             _doc = loaded;
@@ -325,9 +325,9 @@ public sealed class HistoryStore
     private void UpsertEncryptedRowLocked(HistoryEntry entry, long updatedMs, long expiresAtMs)
     {
         var plain = JsonSerializer.SerializeToUtf8Bytes(entry, CompactJson);
-        var sealed_ = Convert.ToBase64String(_cipher!.Seal(plain, "record", entry.Id));
+        var sealedBase64 = Convert.ToBase64String(_cipher!.Seal(plain, "record", entry.Id));
         _entriesById[entry.Id] = entry;
-        var row = new HistoryEncryptedRow { Id = entry.Id, DateMs = entry.DateMs, UpdatedMs = updatedMs, ExpiresAtMs = expiresAtMs, SealedBase64 = sealed_ };
+        var row = new HistoryEncryptedRow { Id = entry.Id, DateMs = entry.DateMs, UpdatedMs = updatedMs, ExpiresAtMs = expiresAtMs, SealedBase64 = sealedBase64 };
         var index = _doc.Records.FindIndex(r => string.Equals(r.Id, entry.Id, StringComparison.OrdinalIgnoreCase));
         if (index >= 0) _doc.Records[index] = row; else _doc.Records.Add(row);
     }
@@ -406,5 +406,5 @@ public sealed class HistoryStore
         return Path.Combine(_credentials.RootDirectory, "accounts", hash, "audio");
     }
 
-    private static string NormalizeOwner(string? owner) => string.IsNullOrWhiteSpace(owner) ? "local" : owner.Trim().ToLowerInvariant();
+    private static string NormalizeOwner(string? owner) => string.IsNullOrWhiteSpace(owner) ? DpapiCredentialStore.LocalOwner : owner.Trim().ToLowerInvariant();
 }

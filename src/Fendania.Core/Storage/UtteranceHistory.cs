@@ -7,7 +7,7 @@ namespace Fendania.Core.Storage;
 /// Builds the single history row for one settled utterance outcome.
 /// An unavailable translation falls back and writes one original row flagged
 /// <c>translated = false</c>; a translated utterance keeps the raw text in
-/// <c>RawText</c> and <c>OriginalText</c>, and a fallback row carries the
+/// <c>Raw</c> and <c>Original</c>, and a fallback row carries the
 /// fallback outcome's text.
 /// </summary>
 public static class UtteranceHistory

@@ -131,7 +131,7 @@ public sealed class HistoryCloudSyncClient
 
         var innerId = root.TryGetProperty("id", out var idProp) ? idProp.GetString() : null;
         var innerDate = root.TryGetProperty("date", out var dateProp) ? dateProp.GetInt64() : long.MinValue;
-        var innerUpdated = root.TryGetProperty("updated", out var updProp) ? updProp.GetInt64() : long.MinValue;
+        var innerUpdated = root.TryGetProperty("updated", out var updatedProp) ? updatedProp.GetInt64() : long.MinValue;
         var rawText = root.TryGetProperty("raw", out var rawProp) ? rawProp.GetString() : null;
         var cleanText = root.TryGetProperty("clean", out var cleanProp) ? cleanProp.GetString() : null;
 
@@ -149,13 +149,13 @@ public sealed class HistoryCloudSyncClient
             envelope.Date,
             rawText,
             cleanText,
-            root.TryGetProperty("audioMs", out var ms) ? ms.GetInt32() : 0,
-            root.TryGetProperty("flagged", out var flg) && flg.ValueKind == JsonValueKind.True,
-            root.TryGetProperty("translated", out var trans) && trans.ValueKind == JsonValueKind.True ? true : null,
-            root.TryGetProperty("original", out var orig) && orig.ValueKind == JsonValueKind.String ? orig.GetString() : null,
-            root.TryGetProperty("shared", out var shar) && shar.ValueKind == JsonValueKind.True ? true : null,
-            root.TryGetProperty("synthetic", out var synth) && synth.ValueKind == JsonValueKind.True ? true : null,
-            root.TryGetProperty("cancelled", out var canc) && canc.ValueKind == JsonValueKind.True ? true : null,
+            root.TryGetProperty("audioMs", out var audioMsProp) ? audioMsProp.GetInt32() : 0,
+            root.TryGetProperty("flagged", out var flaggedProp) && flaggedProp.ValueKind == JsonValueKind.True,
+            root.TryGetProperty("translated", out var translatedProp) && translatedProp.ValueKind == JsonValueKind.True ? true : null,
+            root.TryGetProperty("original", out var originalProp) && originalProp.ValueKind == JsonValueKind.String ? originalProp.GetString() : null,
+            root.TryGetProperty("shared", out var sharedProp) && sharedProp.ValueKind == JsonValueKind.True ? true : null,
+            root.TryGetProperty("synthetic", out var syntheticProp) && syntheticProp.ValueKind == JsonValueKind.True ? true : null,
+            root.TryGetProperty("cancelled", out var cancelledProp) && cancelledProp.ValueKind == JsonValueKind.True ? true : null,
             root.TryGetProperty("app", out var appProp) && appProp.ValueKind == JsonValueKind.String ? appProp.GetString() : null,
             root.TryGetProperty("failure", out var failProp) && failProp.ValueKind == JsonValueKind.String ? failProp.GetString() : null
         );
@@ -198,7 +198,7 @@ public sealed class HistoryCloudSyncClient
                 break;
             }
 
-            var outboundEnvelopes = batch.Select(item => SealEnvelope(item.Item1, item.Item2, key, keyId)).ToList();
+            var outboundEnvelopes = batch.Select(item => SealEnvelope(item.Operation, item.Entry, key, keyId)).ToList();
             var (entries, _) = await PostSyncPageAsync(keyId, outboundEnvelopes, null, account, token, cancellationToken).ConfigureAwait(false);
 
             if (!IsStillAuthorized(account, token))
@@ -208,7 +208,7 @@ public sealed class HistoryCloudSyncClient
 
             var decoded = DecodeAndValidatePage(entries, key, keyId);
             _historyStore.ApplyRemoteMerge(decoded, retentionDays);
-            _historyStore.MarkOperationsAcked(batch.Select(b => (b.Item1.Id, b.Item1.Version)));
+            _historyStore.MarkOperationsAcked(batch.Select(b => (b.Operation.Id, b.Operation.Version)));
         }
 
         string? currentCursor = null;

@@ -307,14 +307,14 @@ public sealed class PersonalizationSyncClient
                     op.Clock,
                     string.Equals(op.Kind, "delete", StringComparison.Ordinal),
                     fields);
-                var existing = _records.FindIndex(r =>
+                var existingIndex = _records.FindIndex(r =>
                     string.Equals(r.Category, record.Category, StringComparison.Ordinal)
                     && string.Equals(r.Entity, record.Entity, StringComparison.Ordinal));
-                if (existing >= 0)
+                if (existingIndex >= 0)
                 {
-                    if (record.Clock >= _records[existing].Clock)
+                    if (record.Clock >= _records[existingIndex].Clock)
                     {
-                        _records[existing] = record;
+                        _records[existingIndex] = record;
                     }
                 }
                 else
