@@ -34,7 +34,7 @@ public sealed class DiagnosticLogger
     private readonly string _version;
     private readonly string _build;
     private readonly int _maxFileBytes;
-    private readonly Func<DateTimeOffset> _clock;   // INJECTABLE clock
+    private readonly Func<DateTimeOffset> _clock;
     private readonly object _gate = new object();
     private readonly string _sessionId = Guid.NewGuid().ToString("D");
 
@@ -42,7 +42,7 @@ public sealed class DiagnosticLogger
     /// <param name="version">Reported as "version" (blank → "unknown").</param>
     /// <param name="build">Reported as "build" (validated; invalid → "1").</param>
     /// <param name="maxFileBytes">Rotation threshold (at least 256).</param>
-    /// <param name="clock">INJECTABLE clock; defaults to DateTimeOffset.UtcNow at call time.</param>
+    /// <param name="clock">Clock for row timestamps; defaults to DateTimeOffset.UtcNow at call time.</param>
     public DiagnosticLogger(
         string? rootDirectory = null,
         string version = "1.0.0",
@@ -150,7 +150,6 @@ public sealed class DiagnosticLogger
         string expectedBuild = DiagnosticFields.IsValidBuild(currentBuild) ? currentBuild! : _build;
         var rows = new List<SnapshotRow>();
 
-        string json;
         lock (_gate)
         {
             // Oldest archive first, active file last.
@@ -192,7 +191,7 @@ public sealed class DiagnosticLogger
         }
 
         List<SnapshotRow> selected = SelectSupportRows(rows);
-        json = SerializeRowsArray(selected);
+        string json = SerializeRowsArray(selected);
         return new JsonArraySnapshot(selected.Count, Encoding.UTF8.GetByteCount(json), json);
     }
 
@@ -233,9 +232,9 @@ public sealed class DiagnosticLogger
                     RotateArchivesLocked();
                 }
 
-                using var handle = new FileStream(_logFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-                handle.Write(data, 0, data.Length);
-                handle.Flush(true);
+                using var stream = new FileStream(_logFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                stream.Write(data, 0, data.Length);
+                stream.Flush(true);
             }
         }
         catch (Exception writeFailure)
@@ -265,13 +264,13 @@ public sealed class DiagnosticLogger
     /// </summary>
     private void RotateArchivesLocked()
     {
-        string oldest = $"{_logFilePath}.{DiagnosticLogger.ArchiveCount}";
+        string oldest = $"{_logFilePath}.{ArchiveCount}";
         if (File.Exists(oldest))
         {
             File.Delete(oldest);
         }
 
-        for (int i = DiagnosticLogger.ArchiveCount - 1; i >= 1; i--)
+        for (int i = ArchiveCount - 1; i >= 1; i--)
         {
             string src = $"{_logFilePath}.{i}";
             string dst = $"{_logFilePath}.{i + 1}";
@@ -416,19 +415,19 @@ public sealed class DiagnosticLogger
         List<SnapshotRow> language = nonPinyin.Where(r => r.Event == "speech_language").TakeLast(LanguageRows).ToList();
         List<SnapshotRow> traced = nonPinyin.Where(r => !string.IsNullOrEmpty(r.TraceId)).ToList();
         List<SnapshotRow> loose = nonPinyin.Where(r => string.IsNullOrEmpty(r.TraceId) && r.Event != "speech_language").TakeLast(LooseRows).ToList();
-        var modeOf = new Dictionary<string, string>(StringComparer.Ordinal);
+        var modeByTrace = new Dictionary<string, string>(StringComparer.Ordinal);
 
         foreach (SnapshotRow row in traced)
         {
             if (row.Event == "cleanup_request_start" && row.TraceId is { } tid)
             {
-                modeOf[tid] = row.Mode ?? "cleanup";
+                modeByTrace[tid] = row.Mode ?? "cleanup";
             }
         }
 
         string ModeOf(string trace)
         {
-            return modeOf.TryGetValue(trace, out string? m) && (m == "cleanup" || m == "translate" || m == "rewrite")
+            return modeByTrace.TryGetValue(trace, out string? m) && (m == "cleanup" || m == "translate" || m == "rewrite")
                 ? m : "other";
         }
 

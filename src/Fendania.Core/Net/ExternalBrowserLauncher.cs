@@ -7,20 +7,20 @@ public static class ExternalBrowserLauncher
     public static void Open(Uri uri)
     {
         ArgumentNullException.ThrowIfNull(uri);
-        var marker = Environment.GetEnvironmentVariable("FENDANIA_OPEN_URL_LOG");
-        if (string.IsNullOrWhiteSpace(marker))
+        var urlLogPath = Environment.GetEnvironmentVariable("FENDANIA_OPEN_URL_LOG");
+        if (string.IsNullOrWhiteSpace(urlLogPath))
         {
-            marker = Environment.GetEnvironmentVariable("FENDANIA_TEST_OPEN_URL_LOG");
+            urlLogPath = Environment.GetEnvironmentVariable("FENDANIA_TEST_OPEN_URL_LOG");
         }
 
-        if (!string.IsNullOrWhiteSpace(marker))
+        if (!string.IsNullOrWhiteSpace(urlLogPath))
         {
-            var directory = Path.GetDirectoryName(marker);
+            var directory = Path.GetDirectoryName(urlLogPath);
             if (!string.IsNullOrEmpty(directory))
             {
                 Directory.CreateDirectory(directory);
             }
-            File.AppendAllText(marker, uri.AbsoluteUri + Environment.NewLine);
+            File.AppendAllText(urlLogPath, uri.AbsoluteUri + Environment.NewLine);
             return;
         }
 

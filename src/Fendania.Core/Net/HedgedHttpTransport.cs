@@ -229,8 +229,7 @@ public sealed class HedgedHttpTransport
                 primaryResponse = null;
                 if (primaryLeg?.DisposeOnFinish == true)
                 {
-                    var leg = primaryLeg;
-                    leg.Invoker.Dispose();
+                    primaryLeg.Invoker.Dispose();
                 }
             }
             else
@@ -239,8 +238,7 @@ public sealed class HedgedHttpTransport
                 hedgeResponse = null;
                 if (hedgeLeg?.DisposeOnFinish == true)
                 {
-                    var leg = hedgeLeg;
-                    leg.Invoker.Dispose();
+                    hedgeLeg.Invoker.Dispose();
                 }
             }
         }
