@@ -76,9 +76,9 @@ public sealed class AppSettingsStore
             {
                 return list.Where(b => b.IsModifierOnly || b.VirtualKey != 0).ToList();
             }
-            if (_current.HotkeyVirtualKey != 0 && (_current.HotkeyModifiers != 10 || _current.HotkeyVirtualKey != 32))
+            if (_current.HotkeyVirtualKey != 0 && (_current.HotkeyModifiers != 10 || _current.HotkeyVirtualKey != HotkeyBinding.VkSpace))
             {
-                return new[] { new HotkeyBinding((HotkeyModifiers)(uint)_current.HotkeyModifiers, _current.HotkeyVirtualKey) };
+                return new[] { new HotkeyBinding((HotkeyModifiers)_current.HotkeyModifiers, _current.HotkeyVirtualKey) };
             }
             return new[] { HotkeyBinding.DefaultDictation };
         }
@@ -102,9 +102,9 @@ public sealed class AppSettingsStore
         Update(s =>
         {
             s.DictationHotkeys = normalized;
-            var bare = normalized.Count > 0 ? normalized[0] : HotkeyBinding.DefaultDictation;
-            s.HotkeyModifiers = (int)bare.Modifiers;
-            s.HotkeyVirtualKey = bare.VirtualKey;
+            var primary = normalized.Count > 0 ? normalized[0] : HotkeyBinding.DefaultDictation;
+            s.HotkeyModifiers = (int)primary.Modifiers;
+            s.HotkeyVirtualKey = primary.VirtualKey;
         });
     }
 
@@ -210,8 +210,8 @@ public sealed class AppSettingsStore
                 }
             }
 
-            var pcLanguage = ReadDeviceLanguage() ?? _current.Language;
-            loaded.Language = I18n.PreferenceAfterRemoteSync(pcLanguage, remoteLanguage);
+            var deviceLanguage = ReadDeviceLanguage() ?? _current.Language;
+            loaded.Language = I18n.PreferenceAfterRemoteSync(deviceLanguage, remoteLanguage);
             if (!string.Equals(loaded.Language, ReadDeviceLanguage(), StringComparison.Ordinal))
             {
                 WriteDeviceLanguage(loaded.Language);

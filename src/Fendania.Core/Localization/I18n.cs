@@ -29,7 +29,7 @@ public static class I18n
         language is UiLanguage.ZhHans or UiLanguage.ZhHant;
 
     /// <summary>
-    /// Preference after a cloud settings sync or reload. A remote {@code system} value never
+    /// Preference after a cloud settings sync or reload. A remote <c>system</c> value never
     /// overrides a concrete local choice; any other remote value wins.
     /// </summary>
     public static string PreferenceAfterRemoteSync(string? local, string? remote)
@@ -57,7 +57,7 @@ public static class I18n
         return remotePref;
     }
 
-    /// <returns>A concrete language; {@code system} follows <paramref name="uiCultureName"/> when given.</returns>
+    /// <returns>A concrete language; <c>system</c> follows <paramref name="uiCultureName"/> when given.</returns>
     public static UiLanguage Resolve(string preference, string? uiCultureName = null)
     {
         var p = (preference ?? PreferenceSystem).Trim();
@@ -111,7 +111,7 @@ public static class I18n
         _ => CultureInfo.GetCultureInfo("en-US")
     };
 
-    /// <summary>Stored code; {@code system} stays a preference only.</summary>
+    /// <summary>Stored code; <c>system</c> stays a preference only.</summary>
     public static string Code(UiLanguage language) => language switch
     {
         UiLanguage.En => PreferenceEn,

@@ -48,14 +48,14 @@ public static class CjkSpacing
     /// </summary>
     public static (string final, string suffix) Split(string finalText, string partialText)
     {
-        var final_ = Tidy(finalText);
+        var tidyFinal = Tidy(finalText);
         var tidyWhole = Tidy((finalText ?? string.Empty) + (partialText ?? string.Empty));
-        var rr = final_.EnumerateRunes().Count();
+        var finalRuneCount = tidyFinal.EnumerateRunes().Count();
         var suffix = new StringBuilder();
         var index = 0;
         foreach (var r in tidyWhole.EnumerateRunes())
         {
-            if (index >= rr)
+            if (index >= finalRuneCount)
             {
                 suffix.Append(r.ToString());
             }
@@ -63,7 +63,7 @@ public static class CjkSpacing
             index++;
         }
 
-        return (final_, suffix.ToString());
+        return (tidyFinal, suffix.ToString());
     }
 
     /// <summary>全角判定：CJK 符号标点 / 日文假名 / CJK 统一表意 / 谚文音节块 / 全角与半角形式。</summary>

@@ -5,7 +5,7 @@ public readonly record struct TextRange(int Location, int Length)
     public int End => Location + Length;
 }
 
-/// Borrowed-field writer: Fendania-owned, value()-shaped. It anchors where dictation
+/// Borrowed-field writer: Fendania-owned, Value()-shaped. It anchors where dictation
 /// begins, replaces this utterance's own segment, and detaches on any identity/readback doubt.
 public sealed class LiveTextWriter
 {
@@ -37,9 +37,9 @@ public sealed class LiveTextWriter
             ? SubstringSafe(initialValue, initialSelection) ?? string.Empty
             : string.Empty;
 
-        // Some CEF/Chromium controls expose value() but fail or return unrelated data for
-        // AXStringForTextMarkerRange. Use ranges only after a localized readback proves the
-        // capability; otherwise use the same value()-only capability as the replaced text read.
+        // Some CEF/Chromium controls expose Value() but fail or return unrelated data for
+        // StringInRange. Use ranges only after a localized readback proves the
+        // capability; otherwise use the same Value()-only capability as the replaced text read.
         var readsRanges = field.CharacterCount() == initialValue.Length;
         if (readsRanges && initialValue.Length > 0)
         {
