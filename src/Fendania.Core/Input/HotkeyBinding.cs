@@ -18,7 +18,7 @@ public readonly record struct HotkeyBinding(HotkeyModifiers Modifiers, uint Virt
 
     public bool IsModifierOnly => VirtualKey == 0 && Modifiers != HotkeyModifiers.None;
 
-    /// <summary>Human-readable label for settings UI (e.g. "Right Ctrl", "Ctrl + Shift + Space").</summary>
+    /// <summary>Human-readable label for settings UI (e.g. "Right Ctrl", "Ctrl+Shift+Space").</summary>
     public string DisplayLabel => ToDisplayString();
 
     /// <summary>True when <paramref name="vk"/> is a modifier key Fendania may capture in modifier-only hotkeys.</summary>

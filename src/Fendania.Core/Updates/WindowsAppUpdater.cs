@@ -40,7 +40,7 @@ public sealed class WindowsAppUpdater
     public const long MaxInstallerBytes = 512L * 1024 * 1024;
 
     /// <summary>
-    /// Optional override constructor keeps tests explicit without relying on global browser launch shims.
+    /// <paramref name="currentBuild"/> and <paramref name="openExternalUrl"/> are optional overrides; by default the build comes from AppVersionInfo and links open in the system browser.
     /// </summary>
     public WindowsAppUpdater(
         FendaniaApiClient apiClient,
@@ -66,7 +66,7 @@ public sealed class WindowsAppUpdater
 
     public async Task<AppUpdateCheckResult> CheckForUpdatesAsync(CancellationToken cancellationToken = default)
     {
-        var personal = string.IsNullOrWhiteSpace(_credentials.SessionToken)
+        var signedOut = string.IsNullOrWhiteSpace(_credentials.SessionToken)
             && string.IsNullOrWhiteSpace(_credentials.InviteCode);
 
         try
@@ -75,8 +75,8 @@ public sealed class WindowsAppUpdater
                 "v1/app-update/windows",
                 HttpMethod.Get,
                 headers: NoStoreHeaders,
-                allowSessionTokenAuth: !personal,
-                allowInviteAuth: !personal,
+                allowSessionTokenAuth: !signedOut,
+                allowInviteAuth: !signedOut,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 
             var parsed = ParseAndValidateResponse(document.RootElement, _currentBuild);
@@ -255,7 +255,7 @@ public sealed class WindowsAppUpdater
                     ErrorCode: "invalid_release");
             }
 
-            if (minBuildRaw?.Length == 0)
+            if (minBuildRaw.Length == 0)
             {
                 minBuildRaw = null;
             }
@@ -395,8 +395,7 @@ public sealed class WindowsAppUpdater
             return false;
         }
 
-        var host = uri.Host;
-        if (!AllowedHosts.Contains(host))
+        if (!AllowedHosts.Contains(uri.Host))
         {
             return false;
         }
@@ -640,8 +639,8 @@ public sealed class WindowsAppUpdater
             await using (var verifyFs = new FileStream(partPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 var headBuf = new byte[2];
-                var readHeader = await verifyFs.ReadAsync(headBuf, cancellationToken).ConfigureAwait(false);
-                if (readHeader < 2 || headBuf[0] != (byte)'M' || headBuf[1] != (byte)'Z')
+                var headerBytesRead = await verifyFs.ReadAsync(headBuf, cancellationToken).ConfigureAwait(false);
+                if (headerBytesRead < 2 || headBuf[0] != (byte)'M' || headBuf[1] != (byte)'Z')
                 {
                     verifyFs.Close();
                     File.Delete(partPath);

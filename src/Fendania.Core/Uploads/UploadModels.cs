@@ -267,7 +267,7 @@ public sealed class UploadSessionGate
             return (Owner, Generation);
     }
 
-    /// <summary>A request is writable only for its captured reader, its captured
+    /// <summary>A request is writable only for its captured owner, its captured
     /// epoch, and the current owner all at once.</summary>
     public bool Accepts(string? requestToken, int epoch, string? currentToken)
     {
