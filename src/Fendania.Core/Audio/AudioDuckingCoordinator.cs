@@ -6,8 +6,8 @@ namespace Fendania.Core.Audio;
 
 /// <summary>
 /// Ducks other applications' render sessions on record and restores them on
-/// release, stop, cancellation, and startup crash recovery. Why: the MVP
-/// requirement "other applications are muted while holding to talk".
+/// release, stop, cancellation, and startup crash recovery, so that
+/// other applications are muted while holding to talk.
 /// </summary>
 public sealed class AudioDuckingCoordinator
 {

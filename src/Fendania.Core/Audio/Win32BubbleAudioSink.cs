@@ -21,8 +21,7 @@ internal sealed class Win32BubbleAudioSink : IBubbleAudioSink
 
     public void PlayWav(byte[] wavBytes)
     {
-        // The macOS target is still built and packaged during transition, but
-        // its clean runtime has no Fendania owner on macOS; stay silent there.
+        // winmm exists only on Windows; stay silent elsewhere.
         if (!OperatingSystem.IsWindows() || wavBytes.Length < 44)
         {
             return;

@@ -35,17 +35,17 @@ namespace Fendania.Core.Auth
         public static SplashFrameState Evaluate(double elapsedSeconds)
         {
             double s = Math.Clamp(elapsedSeconds, 0, TotalDurationSeconds);
-            double body = EaseInOut(Math.Clamp(s / 1.2, 0, 1));
-            double beak = EaseOut(Math.Clamp((s - 1.00) / 0.30, 0, 1));
-            double eye = EaseOut(Math.Clamp((s - 1.10) / 0.50, 0, 1));
+            double strokeProgress = EaseInOut(Math.Clamp(s / 1.2, 0, 1));
+            double fillProgress = EaseOut(Math.Clamp((s - 1.00) / 0.30, 0, 1));
+            double eyeOpacity = EaseOut(Math.Clamp((s - 1.10) / 0.50, 0, 1));
             double wordmarkRaw = Math.Clamp((s - 0.40) / 0.80, 0, 1);
             double wordmarkOpacity = EaseOut(wordmarkRaw);
             double wordmarkOffsetY = 14 * (1 - wordmarkOpacity);
             return new SplashFrameState(
                 ElapsedSeconds: s,
-                StrokeProgress: body,
-                FillProgress: beak,
-                EyeOpacity: eye,
+                StrokeProgress: strokeProgress,
+                FillProgress: fillProgress,
+                EyeOpacity: eyeOpacity,
                 WordmarkOpacity: wordmarkOpacity,
                 WordmarkOffsetY: wordmarkOffsetY,
                 IsCompleted: elapsedSeconds >= TotalDurationSeconds);

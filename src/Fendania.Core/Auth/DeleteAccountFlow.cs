@@ -55,7 +55,7 @@ namespace Fendania.Core.Auth
                 && string.Equals(ex.ErrorCode, "subscription_active", StringComparison.Ordinal))
             {
                 List<string> channels = new();
-                using (JsonDocument? details = ex.Details)
+                using (ex.Details)
                 {
                     if (ex.Details is not null
                         && ex.Details.RootElement.TryGetProperty("channels", out JsonElement chEl)

@@ -92,13 +92,13 @@ public sealed record DeviceLimitChallenge(
             ? platProp.GetString() ?? "unknown"
             : "unknown";
         string? lastSeenAt = null;
-        if (item.TryGetProperty("lastSeenAt", out var lsaProp) && lsaProp.ValueKind == JsonValueKind.String)
+        if (item.TryGetProperty("lastSeenAt", out var lastSeenProp) && lastSeenProp.ValueKind == JsonValueKind.String)
         {
-            lastSeenAt = lsaProp.GetString();
+            lastSeenAt = lastSeenProp.GetString();
         }
-        else if (item.TryGetProperty("last_seen_at", out var lsaSnake) && lsaSnake.ValueKind == JsonValueKind.String)
+        else if (item.TryGetProperty("last_seen_at", out var lastSeenSnakeProp) && lastSeenSnakeProp.ValueKind == JsonValueKind.String)
         {
-            lastSeenAt = lsaSnake.GetString();
+            lastSeenAt = lastSeenSnakeProp.GetString();
         }
 
         bool current = item.TryGetProperty("current", out var curProp) && curProp.ValueKind == JsonValueKind.True;
