@@ -9,16 +9,16 @@ using Microsoft.UI.Xaml.Media;
 using Fendania.Core.Auth;
 using Windows.Foundation;
 using Windows.UI;
-using Shape = Microsoft.UI.Xaml.Shapes;
+using Shapes = Microsoft.UI.Xaml.Shapes;
 
 namespace Fendania.App.Onboarding;
 
 public sealed class BirdSplashCanvas : Grid
 {
-    private readonly Shape.Path _bodyPath;
-    private readonly Shape.Path _beakPath;
-    private readonly Shape.Path _wingPath;
-    private readonly Shape.Ellipse _eyeEllipse;
+    private readonly Shapes.Path _bodyPath;
+    private readonly Shapes.Path _beakPath;
+    private readonly Shapes.Path _wingPath;
+    private readonly Shapes.Ellipse _eyeEllipse;
     private readonly TextBlock _wordmarkText;
     private readonly TranslateTransform _wordmarkTransform;
     private readonly SolidColorBrush _backgroundBrush;
@@ -37,16 +37,16 @@ public sealed class BirdSplashCanvas : Grid
     {
         AutomationProperties.SetAutomationId(this, "SplashStage");
 
-        _backgroundBrush = new SolidColorBrush(ParseHex("#FFFDF7"));
-        _strokeBrush = new SolidColorBrush(ParseHex("#1B2A4A"));
+        _backgroundBrush = new SolidColorBrush(ParseHex(BirdSplashTimeline.LightBackgroundHex));
+        _strokeBrush = new SolidColorBrush(ParseHex(BirdSplashTimeline.LightStrokeHex));
         _bodyFillBrush = new SolidColorBrush(Color.FromArgb(0, 255, 201, 60));
         _wingFillBrush = new SolidColorBrush(Color.FromArgb(0, 255, 231, 163));
         _beakFillBrush = new SolidColorBrush(Color.FromArgb(0, 240, 120, 0));
-        _eyeFillBrush = new SolidColorBrush(ParseHex("#1B2A4A"));
+        _eyeFillBrush = new SolidColorBrush(ParseHex(BirdSplashTimeline.LightStrokeHex));
 
         Background = _backgroundBrush;
 
-        var transform = new TranslateTransform { X = 123, Y = 118 };
+        var transform = new TranslateTransform { X = BirdSplashTimeline.TranslateX, Y = BirdSplashTimeline.TranslateY };
         _bodyPath = CreateBirdStrokePath(
             CreateBodyGeometry(), _bodyFillBrush, transform,
             68);
@@ -58,7 +58,7 @@ public sealed class BirdSplashCanvas : Grid
             28);
 
         const double eyeDiameter = 24;
-        _eyeEllipse = new Shape.Ellipse
+        _eyeEllipse = new Shapes.Ellipse
         {
             Width = eyeDiameter,
             Height = eyeDiameter,
@@ -70,8 +70,8 @@ public sealed class BirdSplashCanvas : Grid
 
         var birdCanvas = new Canvas
         {
-            Width = 246,
-            Height = 228,
+            Width = BirdSplashTimeline.ViewBoxWidth,
+            Height = BirdSplashTimeline.ViewBoxHeight,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         birdCanvas.Children.Add(_bodyPath);
@@ -90,7 +90,7 @@ public sealed class BirdSplashCanvas : Grid
         _wordmarkTransform = new TranslateTransform { Y = 14 };
         _wordmarkText = new TextBlock
         {
-            Text = "Fendania",
+            Text = BirdSplashTimeline.Wordmark,
             FontSize = 36,
             FontWeight = FontWeights.SemiBold,
             Foreground = _strokeBrush,
@@ -114,7 +114,7 @@ public sealed class BirdSplashCanvas : Grid
         _timer.Tick += OnAnimationTick;
 
         ApplyTheme(ActualTheme == ElementTheme.Dark);
-        ActualThemeChanged += delegate
+        ActualThemeChanged += (_, _) =>
         {
             ApplyTheme(ActualTheme == ElementTheme.Dark);
         };
@@ -136,11 +136,11 @@ public sealed class BirdSplashCanvas : Grid
     {
         _isDarkTheme = isDark;
         _backgroundBrush.Color = ParseHex(isDark
-            ? "#111827"
-            : "#FFFDF7");
+            ? BirdSplashTimeline.DarkBackgroundHex
+            : BirdSplashTimeline.LightBackgroundHex);
         var stroke = ParseHex(isDark
-            ? "#E8ECF4"
-            : "#1B2A4A");
+            ? BirdSplashTimeline.DarkStrokeHex
+            : BirdSplashTimeline.LightStrokeHex);
         _strokeBrush.Color = stroke;
         _eyeFillBrush.Color = stroke;
     }
@@ -185,19 +185,19 @@ public sealed class BirdSplashCanvas : Grid
         }
     }
 
-    private static void ApplyStrokeDash(Shape.Path path, double dashUnits, double progress)
+    private static void ApplyStrokeDash(Shapes.Path path, double dashUnits, double progress)
     {
         double remaining = Math.Max(0.0, 1.0 - progress);
         path.StrokeDashOffset = dashUnits * remaining;
     }
 
-    private Shape.Path CreateBirdStrokePath(
+    private Shapes.Path CreateBirdStrokePath(
         Geometry data,
         Brush fill,
         Transform transform,
         double dashTotal)
     {
-        var path = new Shape.Path
+        var path = new Shapes.Path
         {
             Data = data,
             Fill = fill,

@@ -2,6 +2,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Fendania.Core.Auth;
+using Fendania.App.Shell;
 
 namespace Fendania.App.Onboarding;
 
@@ -511,10 +512,8 @@ public sealed class SplashAndOnboardingView : Grid
         {
             Content = text,
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(
-                Windows.UI.Color.FromArgb(0xFF, 0xFF, 0xC9, 0x3C)),
-            Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(
-                Windows.UI.Color.FromArgb(0xFF, 0x1B, 0x2A, 0x4A)),
+            Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(ShellUi.Yellow),
+            Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(ShellUi.Navy),
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
         };
         AutomationProperties.SetAutomationId(button, automationId);

@@ -84,13 +84,12 @@ public sealed class AccountQuotaCardView : UserControl
             string? billingValue = QuotaDisplay.FormatBillingText(plan, language);
             if (billingValue != null)
                 stack.Children.Add(BuildInfoRow(I18n.L(language, "Billing", "计费"), billingValue));
-            var renewal = QuotaDisplay.FormatRenewal(plan, language);
-            if (renewal is { } renewalRow)
-                stack.Children.Add(BuildInfoRow(renewalRow.Item1, renewalRow.Item2));
+            if (QuotaDisplay.FormatRenewal(plan, language) is { } renewalRow)
+                stack.Children.Add(BuildInfoRow(renewalRow.Label, renewalRow.Value));
             stack.Children.Add(new TextBlock
             {
                 Text = sourceCopy,
-                FontSize = 12,
+                FontSize = CaptionSize,
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = new SolidColorBrush(Color.FromArgb(0xB4, 0x60, 0x60, 0x60))
             });
@@ -116,8 +115,8 @@ public sealed class AccountQuotaCardView : UserControl
             var upgrade = new Button
             {
                 Content = I18n.L(language, "Upgrade to Pro", "升级 Pro"),
-                Background = new SolidColorBrush(Color.FromArgb(0xFF, 0xFF, 0xC9, 0x3C)),
-                Foreground = new SolidColorBrush(Color.FromArgb(0xFF, 0x1B, 0x2A, 0x4A)),
+                Background = new SolidColorBrush(Yellow),
+                Foreground = new SolidColorBrush(Navy),
                 FontWeight = FontWeights.SemiBold
             };
             AutomationProperties.SetAutomationId(upgrade, "QuotaCardUpgradeButton");
