@@ -199,20 +199,20 @@ public sealed class AppCoordinator : IDisposable
         string? translateTarget,
         CancellationToken cancellationToken)
     {
-        var settings = BuildCleanupOptions();
+        var options = BuildCleanupOptions();
         if (translateMode)
         {
             var response = await _apiClient.TranslateAsync(
                 rawText,
                 TranslationTargets.NormalizeCode(translateTarget),
-                settings,
+                options,
                 null,
                 true,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             return (response.Text, response.Engine);
         }
 
-        var cleanup = await _apiClient.CleanupAsync(rawText, settings, null, true, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var cleanup = await _apiClient.CleanupAsync(rawText, options, null, true, cancellationToken: cancellationToken).ConfigureAwait(false);
         return (cleanup.Text, cleanup.Engine);
     }
 

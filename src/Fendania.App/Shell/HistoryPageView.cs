@@ -18,9 +18,6 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using WinRT.Interop;
-using RowGrid = Microsoft.UI.Xaml.Controls.Grid;
-using UiStack = Microsoft.UI.Xaml.Controls.StackPanel;
-using UiVisibility = Microsoft.UI.Xaml.Visibility;
 
 namespace Fendania.App.Shell;
 
@@ -40,7 +37,7 @@ public sealed class HistoryPageView : Grid
     private readonly StackPanel _filterRow = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
     private readonly TextBlock _stats = new()
     {
-        FontSize = 12,
+        FontSize = ShellUi.CaptionSize,
         VerticalAlignment = VerticalAlignment.Center,
         TextTrimming = TextTrimming.CharacterEllipsis,
     };
@@ -48,7 +45,7 @@ public sealed class HistoryPageView : Grid
     private readonly StackPanel _list = new() { Padding = new Thickness(12, 4, 24, 32) };
     private readonly ScrollViewer _scroller;
     private readonly Border _toast;
-    private readonly TextBlock _toastText = new() { FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
+    private readonly TextBlock _toastText = new() { FontSize = ShellUi.BodySize, VerticalAlignment = VerticalAlignment.Center };
     private readonly DispatcherQueueTimer _toastTimer;
     private readonly DispatcherQueueTimer _progressTimer;
     private readonly Dictionary<string, RowParts> _rows = new(StringComparer.OrdinalIgnoreCase);
@@ -74,8 +71,8 @@ public sealed class HistoryPageView : Grid
         _windowHandle = windowHandle;
         _dispatcher = DispatcherQueue.GetForCurrentThread();
 
-        RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // layer 1.
-        RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // layer 2.
+        RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // title and search.
+        RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // filter pills and today's stats.
         RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });   // load error.
         RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
@@ -95,31 +92,31 @@ public sealed class HistoryPageView : Grid
             _page = 0;
             RenderList();
         };
-        Grid layerOne = new()
+        Grid titleRow = new()
         {
             Margin = new Thickness(24, 16, 24, 8),
         };
-        layerOne.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        layerOne.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        layerOne.Children.Add(_title);
+        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        titleRow.Children.Add(_title);
         Grid.SetColumn(_search, 1);
-        layerOne.Children.Add(_search);
-        Children.Add(layerOne);
+        titleRow.Children.Add(_search);
+        Children.Add(titleRow);
 
-        Grid layerTwo = new()
+        Grid toolbarRow = new()
         {
             Margin = new Thickness(24, 0, 24, 8),
             ColumnSpacing = 12,
         };
-        layerTwo.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        layerTwo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        layerTwo.Children.Add(_filterRow);
+        toolbarRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        toolbarRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        toolbarRow.Children.Add(_filterRow);
         _stats.HorizontalAlignment = HorizontalAlignment.Right;
         AutomationProperties.SetAutomationId(_stats, "today-stats");
         Grid.SetColumn(_stats, 1);
-        layerTwo.Children.Add(_stats);
-        Grid.SetRow(layerTwo, 1);
-        Children.Add(layerTwo);
+        toolbarRow.Children.Add(_stats);
+        Grid.SetRow(toolbarRow, 1);
+        Children.Add(toolbarRow);
 
         _infoBar = new InfoBar { IsOpen = false, Severity = InfoBarSeverity.Error, Margin = new Thickness(24, 0, 24, 8) };
         AutomationProperties.SetAutomationId(_infoBar, "history-error");
@@ -143,7 +140,7 @@ public sealed class HistoryPageView : Grid
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, 0, 24),
             IsHitTestVisible = false,
-            Visibility = UiVisibility.Collapsed,
+            Visibility = Visibility.Collapsed,
         };
         AutomationProperties.SetAutomationId(_toastText, "history-toast");
         Grid.SetRowSpan(_toast, 4);
@@ -152,7 +149,7 @@ public sealed class HistoryPageView : Grid
         _toastTimer = _dispatcher.CreateTimer();
         _toastTimer.Interval = TimeSpan.FromMilliseconds(1500);
         _toastTimer.IsRepeating = false;
-        _toastTimer.Tick += (_, _) => _toast.Visibility = UiVisibility.Collapsed;
+        _toastTimer.Tick += (_, _) => _toast.Visibility = Visibility.Collapsed;
 
         _progressTimer = _dispatcher.CreateTimer();
         _progressTimer.Interval = TimeSpan.FromMilliseconds(200);
@@ -209,10 +206,9 @@ public sealed class HistoryPageView : Grid
                 FontSize = 13,
             };
             AutomationProperties.SetAutomationId(pill, automationId);
-            HistoryFilter captured = value;
             pill.Click += (_, _) =>
             {
-                _filter = captured;
+                _filter = value;
                 _page = 0;
                 foreach (ToggleButton sibling in _filterRow.Children.OfType<ToggleButton>())
                     sibling.IsChecked = ReferenceEquals(sibling, pill);
@@ -305,7 +301,7 @@ public sealed class HistoryPageView : Grid
             Button previous = new() { Content = I18n.L(uiLanguage, "Previous page", "上一页"), IsEnabled = _page > 0 };
             AutomationProperties.SetAutomationId(previous, "page-prev");
             previous.Click += (_, _) => { _page--; RenderList(); };
-            TextBlock pageLabel = new() { Text = $"{_page + 1} / {pages}", VerticalAlignment = VerticalAlignment.Center, FontSize = 12 };
+            TextBlock pageLabel = new() { Text = $"{_page + 1} / {pages}", VerticalAlignment = VerticalAlignment.Center, FontSize = ShellUi.CaptionSize };
             AutomationProperties.SetAutomationId(pageLabel, "page-indicator");
             Button next = new() { Content = I18n.L(uiLanguage, "Next page", "下一页"), IsEnabled = _page + 1 < pages };
             AutomationProperties.SetAutomationId(next, "page-next");
@@ -338,7 +334,7 @@ public sealed class HistoryPageView : Grid
             main.Foreground = palette.Secondary;
         content.Children.Add(main);
 
-        RowGrid progress = new() { ColumnSpacing = 12, Margin = new Thickness(0, 4, 0, 0), Visibility = UiVisibility.Collapsed };
+        Grid progress = new() { ColumnSpacing = 12, Margin = new Thickness(0, 4, 0, 0), Visibility = Visibility.Collapsed };
         progress.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         progress.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         ProgressBar bar = new() { Minimum = 0, Maximum = 1, VerticalAlignment = VerticalAlignment.Center };
@@ -376,7 +372,7 @@ public sealed class HistoryPageView : Grid
             Margin = new Thickness(12, 0, 12, 0),
             VerticalAlignment = VerticalAlignment.Bottom,
             IsHitTestVisible = false,
-            Visibility = showDivider ? UiVisibility.Visible : UiVisibility.Collapsed,
+            Visibility = showDivider ? Visibility.Visible : Visibility.Collapsed,
         };
 
         Grid wrapper = new()
@@ -387,7 +383,7 @@ public sealed class HistoryPageView : Grid
         wrapper.Children.Add(divider);
 
         // A card floating above the row's top-right corner.
-        Border bar2 = new()
+        Border actionBar = new()
         {
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top,
@@ -397,14 +393,14 @@ public sealed class HistoryPageView : Grid
             BorderBrush = palette.CardStroke,
             Background = palette.Flyout,
             Padding = new Thickness(10, 1, 2, 1),
-            Visibility = UiVisibility.Collapsed,
+            Visibility = Visibility.Collapsed,
             Shadow = new ThemeShadow(),
             Translation = new Vector3(0, 0, 8),
         };
-        AutomationProperties.SetAutomationId(bar2, "history-actions");
-        bar2.Tapped += (_, e) => e.Handled = true;
-        bar2.DoubleTapped += (_, e) => e.Handled = true;
-        wrapper.Children.Add(bar2);
+        AutomationProperties.SetAutomationId(actionBar, "history-actions");
+        actionBar.Tapped += (_, e) => e.Handled = true;
+        actionBar.DoubleTapped += (_, e) => e.Handled = true;
+        wrapper.Children.Add(actionBar);
 
         bool hasAudio = _history.HasAudio(entry.Id);
         RowParts parts = new()
@@ -413,7 +409,7 @@ public sealed class HistoryPageView : Grid
             HasAudio = hasAudio,
             Wrapper = wrapper,
             Row = row,
-            Bar = bar2,
+            Bar = actionBar,
             Divider = divider,
             Progress = progress,
             ProgressBar = bar,
@@ -432,7 +428,7 @@ public sealed class HistoryPageView : Grid
     private void BuildBar(RowParts parts, bool zh, ShellUi.Palette palette)
     {
         HistoryEntry entry = parts.Entry;
-        UiStack bar = new() { Orientation = Orientation.Horizontal, Spacing = 0 };
+        StackPanel bar = new() { Orientation = Orientation.Horizontal, Spacing = 0 };
         TextBlock meta = ShellUi.Caption(DesktopHistoryRules.Meta(entry, zh, culture: I18n.Culture(_settings.ResolveUiLanguage())), palette);
         meta.VerticalAlignment = VerticalAlignment.Center;
         meta.Margin = new Thickness(0, 0, 6, 0);
@@ -490,10 +486,10 @@ public sealed class HistoryPageView : Grid
         ShellUi.Palette palette = ShellUi.For(this);
         bool playing = IsPlaying(parts.Entry.Id);
         bool hoverVisible = parts.Hovered || playing;
-        parts.Bar.Visibility = hoverVisible ? UiVisibility.Visible : UiVisibility.Collapsed;
+        parts.Bar.Visibility = hoverVisible ? Visibility.Visible : Visibility.Collapsed;
         parts.Row.Background = hoverVisible ? palette.Hover : new SolidColorBrush(Colors.Transparent);
-        parts.Divider.Visibility = !hoverVisible && parts.Wrapper.Tag is true ? UiVisibility.Visible : UiVisibility.Collapsed;
-        parts.Progress.Visibility = playing ? UiVisibility.Visible : UiVisibility.Collapsed;
+        parts.Divider.Visibility = !hoverVisible && parts.Wrapper.Tag is true ? Visibility.Visible : Visibility.Collapsed;
+        parts.Progress.Visibility = playing ? Visibility.Visible : Visibility.Collapsed;
         Canvas.SetZIndex(parts.Wrapper, hoverVisible ? 1 : 0);
     }
 
@@ -561,7 +557,7 @@ public sealed class HistoryPageView : Grid
     private void ShowToast(string text)
     {
         _toastText.Text = text;
-        _toast.Visibility = UiVisibility.Visible;
+        _toast.Visibility = Visibility.Visible;
         _toastTimer.Stop();
         _toastTimer.Start();
     }
@@ -755,11 +751,11 @@ public sealed class HistoryPageView : Grid
     {
         public required HistoryEntry Entry { get; init; }
         public required bool HasAudio { get; init; }
-        public required RowGrid Wrapper { get; init; }
+        public required Grid Wrapper { get; init; }
         public required Button Row { get; init; }
         public required Border Bar { get; init; }
         public required Border Divider { get; init; }
-        public required RowGrid Progress { get; init; }
+        public required Grid Progress { get; init; }
         public required ProgressBar ProgressBar { get; init; }
         public required TextBlock ProgressText { get; init; }
         public Button? PlayButton { get; set; }

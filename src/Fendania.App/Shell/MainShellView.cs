@@ -200,7 +200,7 @@ public sealed partial class MainShellView : Grid
         _micBanner.Title = L("Microphone is off", "麦克风未开启");
         _micBanner.Message = L("Allow microphone access in Windows Settings so Fendania can hear you.",
             "请在 Windows 隐私设置中开启麦克风权限，Fendania 才能听到你说话。");
-        ((Button)_micBanner.ActionButton).Content = L("Open Settings", "打开设置");
+        _micBanner.ActionButton.Content = L("Open Settings", "打开设置");
         _micBanner.IsOpen = !_hasMicPermission();
     }
 
